@@ -1,0 +1,4 @@
+namespace Obbeto.Core.Calculation {
+ public enum VolumeMethod{Squares,Exact}
+ public enum TransitionFormula{Classic,Triangles}
+}

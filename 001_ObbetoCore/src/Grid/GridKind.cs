@@ -1,0 +1,3 @@
+namespace Obbeto.Core.Grid {
+ public enum GridKind{Area,Linear}
+}
