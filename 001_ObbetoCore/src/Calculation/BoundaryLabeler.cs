@@ -184,7 +184,7 @@ namespace Obbeto.Core.Calculation
 
         private static bool IsGridNode(CartogramGrid grid, Vec2 p)
         {
-            if (grid.Kind == GridKind.Rectangular && grid.Cols > 0 && grid.Rows > 0)
+            if (grid.Kind == GridKind.Area && grid.Cols > 0 && grid.Rows > 0)
             {
                 Vec2 o = grid.Node(0, 0).Point;
                 Vec2 u = grid.Node(1, 0).Point - o;
@@ -197,7 +197,7 @@ namespace Obbeto.Core.Calculation
                 double fi = Vec2.Dot(d, u / lu) / lu, fj = Vec2.Dot(d, w / lw) / lw;
                 return Math.Abs(fi - Math.Round(fi)) * lu < NodeTol && Math.Abs(fj - Math.Round(fj)) * lw < NodeTol;
             }
-            // Non-rectangular grids check the distance to every node.
+            // Linear grids check the distance to every node.
             foreach (GridNode n in grid.Nodes)
                 if (Vec2.Distance(n.Point, p) < NodeTol) return true;
             return false;
@@ -205,7 +205,7 @@ namespace Obbeto.Core.Calculation
 
         private static int NearestCol(CartogramGrid grid, Vec2 p)
         {
-            if (grid.Kind == GridKind.Rectangular && grid.Cols > 0)
+            if (grid.Kind == GridKind.Area && grid.Cols > 0)
             {
                 Vec2 o = grid.Node(0, 0).Point;
                 Vec2 u = grid.Node(1, 0).Point - o;

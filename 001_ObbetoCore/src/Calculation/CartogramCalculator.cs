@@ -239,7 +239,7 @@ namespace Obbeto.Core.Calculation
                             Accumulate(PolygonOps.ClipByTriangle(piece, mt.A, mt.B, mt.C), mt.F,
                                 ref sFill, ref sCut, ref aFill, ref aCut);
                     // Классическая формула -- только для полной ячейки с подлинными отметками углов.
-                    if (full && hasTopo && opt.Transition == MixedCellTransition.UniformDistribution)
+                    if (full && hasTopo && opt.Transition == TransitionFormula.Classic)
                         ClassicFormula(cellArea, t, out sFill, out sCut);
                 }
             }
