@@ -558,7 +558,7 @@ namespace Obbeto.Civil.Drawing
             Vec2 origin, u, v;
             Table t = null;
             double top;
-            if (_grid.Kind == GridKind.Stretching)
+            if (_grid.Kind == GridKind.Area)
             {
                 origin = _grid.Node(0, 0).Point;
                 u = _grid.ColumnDirections[0];
@@ -628,7 +628,7 @@ namespace Obbeto.Civil.Drawing
 
             double rot = Math.Atan2(u.Y, u.X);
 
-            bool header = _grid.Kind != GridKind.Stretching;
+            bool header = _grid.Kind != GridKind.Area;
             int r0 = header ? 1 : 0;
             int rows = r0 + 2;
             int n = cols.Count;

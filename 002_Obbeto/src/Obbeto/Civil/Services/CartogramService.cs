@@ -715,7 +715,7 @@ namespace Obbeto.Civil.Services
                 // give "1 Title".
                 string title = (row.Level > 0 ? "    " + row.Number + ") " : row.Number + " ") + row.Title;
                 sheet.StyledRow(row.IsTotal ? XlsxWriter.Style.Bold : XlsxWriter.Style.Normal,
-                    title, row.Fill ?? "–", row.Cut ?? "–", row.Note);
+                    title, row.Fill ?? (object)"–", row.Cut ?? (object)"–", row.Note);
             }
 
             // Лист итогов: ведомость — «бумага», машинная обработка — с этого листа.
@@ -724,7 +724,7 @@ namespace Obbeto.Civil.Services
             totals.StyledRow(XlsxWriter.Style.Header, "Показатель", "Значение");
             totals.Row("Картограмма", s.Name);
             totals.Row("Метод расчёта",
-                summary.Method == VolumeMethod.Prismoid ? "Метод квадратов" : "Точный (TIN)");
+                summary.Method == VolumeMethod.Squares ? "Метод квадратов" : "Точный (TIN)");
             totals.Row("Насыпь, м³", summary.Fill);
             totals.Row("Выемка, м³", summary.Cut);
             // Positive when fill exceeds cut.
@@ -763,7 +763,7 @@ namespace Obbeto.Civil.Services
                         XlsxWriter.Cell(c.Area, XlsxWriter.Style.Decimal),
                         XlsxWriter.Cell(c.Fill, XlsxWriter.Style.Decimal),
                         XlsxWriter.Cell(c.Cut, XlsxWriter.Style.Decimal),
-                        c.MethodUsed == VolumeMethod.Prismoid ? "Квадраты" : "Точный",
+                        c.MethodUsed == VolumeMethod.Squares ? "Квадраты" : "Точный",
                         groupOf.TryGetValue(c.CellIndex, out var g) ? (object)g : "");
                 }
                 var nodes = book.AddSheet("Узлы").Columns(10, 10, 16, 16, 14, 14, 14);

@@ -544,7 +544,7 @@ namespace Obbeto.Civil.UI
             {
                 var r = Current?.LastResult;
                 if (r == null) return "";
-                string m = r.Method == Obbeto.Core.Calculation.VolumeMethod.GridAverage
+                string m = r.Method == Obbeto.Core.Calculation.VolumeMethod.Squares
                     ? "Метод квадратов" : "Точный метод (TIN)";
                 if (r.DeviationPercent.HasValue)
                     m += " · расхождение с контролем " + r.DeviationPercent.Value.ToString("0.0", Ru) + " %";

@@ -1,13 +1,5 @@
 namespace PrilaRel.Shared.Licensing
 {
-    /// <summary>
-    /// Sends a licensing request to a relative path and returns the server's response.
-    /// </summary>
-    internal interface ILicenseTransport
-    {
-        System.Threading.Tasks.Task<LicenseResponse> PostAsync(string path, object request);
-    }
-
     internal static class LicenseApi
     {
         /// <summary>

@@ -16,7 +16,7 @@ namespace PrilaRel.Shared.Licensing
         public string Product { get; set; }
 
         /// <summary>
-        /// Only Perpetual is treated as unlimited. Every other kind is evaluated as a trial.
+        /// Only Full is treated as unlimited. Every other kind is evaluated as a trial.
         /// </summary>
         public LicenseKind Kind { get; set; }
 

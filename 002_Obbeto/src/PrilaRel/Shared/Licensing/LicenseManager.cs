@@ -66,7 +66,7 @@ namespace PrilaRel.Shared.Licensing
 
         /// <summary>
         /// Checks run in the order product, computer, kind. A product or computer mismatch gives
-        /// Invalid whatever the dates. Every kind other than Perpetual is treated as a trial.
+        /// Invalid whatever the dates. Every kind other than Full is treated as a trial.
         /// </summary>
         private LicenseStatus Evaluate(LicenseData d)
         {
@@ -78,7 +78,7 @@ namespace PrilaRel.Shared.Licensing
             {
                 return new LicenseStatus { State = LicenseState.Invalid, Message = "Лицензия выдана для другого компьютера" };
             }
-            if (d.Kind == LicenseKind.Perpetual)
+            if (d.Kind == LicenseKind.Full)
             {
                 return new LicenseStatus
                 {
