@@ -17,7 +17,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DxfCode
     {
-        Start = 0, Text = 1, LayerName = 8, XCoordinate = 10, Int16 = 70,
+        Start = 0, Text = 1, XCoordinate = 10, Int16 = 70,
         ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataXCoordinate = 1010,
         ExtendedDataWorldXCoordinate = 1011, ExtendedDataWorldXDisp = 1012, ExtendedDataWorldXDir = 1013,
     }
@@ -39,7 +39,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal DBObject Object { get; }
         public static ObjectId Null => default;
         public bool IsNull => Object == null;
-        public bool IsValid => Object != null && Object.Database != null;
         public bool IsErased => Object != null && Object.IsErased;
         public Handle Handle => Object?.Handle ?? default;
         public Database Database => Object?.Database;
@@ -80,7 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class AnnotationScale
     {
-        public string Name { get; set; } = "1:1";
         /// <summary>Paper units per drawing unit.</summary>
         public double Scale { get; set; } = 1;
     }
@@ -234,12 +232,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (tr != null) tr.Track(this, false); else WriteEnabled = true;
         }
 
-        public void Erase() => Erase(true);
-
-        public void Erase(bool erasing)
+        public void Erase()
         {
             AssertWriteEnabled();
-            IsErased = erasing;
+            IsErased = true;
         }
 
         /// <summary>Extended data of every application; setting it replaces the data of the applications it names.</summary>
@@ -333,7 +329,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Transaction> Active = new List<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction TopTransaction => Active.Count == 0 ? null : Active[Active.Count - 1];
-        public int NumberOfActiveTransactions => Active.Count;
         public Transaction StartTransaction() => Push(new Transaction(_db));
         public OpenCloseTransaction StartOpenCloseTransaction() => Push(new OpenCloseTransaction(_db));
 
@@ -360,8 +355,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Transaction(Database db) { _db = db; }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
@@ -443,7 +436,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<ObjectId> _records = new List<ObjectId>();
 
         public bool Has(string name) => Find(name) != null;
-        public bool Has(ObjectId id) => _records.Contains(id) && !id.IsErased;
 
         public ObjectId this[string name] =>
             Find(name)?.ObjectId ?? throw new Exception(ErrorStatus.KeyNotFound, "Нет записи «" + name + "»");
@@ -525,7 +517,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private List<DBDictionaryEntry> _entries = new List<DBDictionaryEntry>();
 
-        public int Count => _entries.Count;
         public bool Contains(string key) => IndexOf(key) >= 0;
 
         public ObjectId GetAt(string key)

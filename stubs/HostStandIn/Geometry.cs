@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y));
         public override string ToString() => FormattableString.Invariant($"({X},{Y})");
     }
@@ -24,7 +23,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double DistanceTo(Point3d p) => (this - p).Length;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
         public Point3d TransformBy(Matrix3d m) => m.Apply(X, Y, Z, 1).ToPoint();
-        public bool IsEqualTo(Point3d p) => DistanceTo(p) < 1e-10;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -38,11 +36,9 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vector3d GetNormal() => this / Length;
-        public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d TransformBy(Matrix3d m) => m.Apply(X, Y, Z, 0).ToVector();
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -93,8 +89,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(
-            new Point3d(this[0, 3], this[1, 3], this[2, 3]), new Vector3d(this[0, 0], this[1, 0], this[2, 0]),
-            new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
+            new Point3d(this[0, 3], this[1, 3], this[2, 3]), new Vector3d(this[0, 0], this[1, 0], this[2, 0]));
 
         internal (double X, double Y, double Z) Apply(double x, double y, double z, double w) =>
             (this[0, 0] * x + this[0, 1] * y + this[0, 2] * z + this[0, 3] * w,
@@ -110,10 +105,9 @@ namespace Autodesk.AutoCAD.Geometry
 
     public struct CoordinateSystem3d
     {
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; }
+        public CoordinateSystem3d(Point3d origin, Vector3d xAxis) { Origin = origin; Xaxis = xAxis; }
         public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
-        public Vector3d Yaxis { get; }
     }
 
     public class Point2dCollection : List<Point2d> { }

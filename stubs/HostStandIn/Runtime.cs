@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 0x200000 }
+    public enum CommandFlags { Modal = 0, UsePickSet = 2 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
@@ -44,7 +44,6 @@ namespace Autodesk.AutoCAD.Runtime
     public class RXObject : IDisposable
     {
         public static RXClass GetClass(Type type) => new RXClass(type);
-        public RXClass GetRXClass() => new RXClass(GetType());
         public bool IsDisposed { get; private set; }
         public void Dispose() { IsDisposed = true; }
     }
@@ -71,9 +70,6 @@ namespace Autodesk.AutoCAD.Runtime
             if (addAtLast) Registered.Add((targetClass, overrule));
             else Registered.Insert(0, (targetClass, overrule));
         }
-
-        public static void RemoveOverrule(RXClass targetClass, Overrule overrule) =>
-            Registered.RemoveAll(r => r.Class.Equals(targetClass) && r.Overrule == overrule);
 
         public void SetXDataFilter(string applicationName) { _xdataApplication = applicationName; }
 
@@ -112,8 +108,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Green { get; }
         public byte Blue { get; }
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
 
         /// <summary>RGB of the colour; an ACI index is turned into the standard palette value.</summary>
         public System.Drawing.Color ColorValue
@@ -172,15 +166,8 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public struct FontDescriptor
     {
-        public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily)
-        {
-            TypeFace = typeface; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily;
-        }
+        public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily) { TypeFace = typeface; }
         public string TypeFace { get; }
-        public bool Bold { get; }
-        public bool Italic { get; }
-        public int CharacterSet { get; }
-        public int PitchAndFamily { get; }
     }
 }
 

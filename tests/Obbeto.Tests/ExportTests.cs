@@ -4,57 +4,34 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.Civil.DatabaseServices;
 using Obbeto.Civil.CivilIo;
-using Obbeto.Civil.Licensing;
 using Obbeto.Civil.Model;
 using Obbeto.Civil.Services;
 using Obbeto.Civil.Storage;
 using Obbeto.Core.Statement;
-using PrilaRel.Shared.Licensing;
 using Xunit;
-using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Doc = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace Obbeto.Tests;
 
+[Collection(TestDrawing.Collection)]
 public sealed class ExportTests : IDisposable
 {
     static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
     static readonly XNamespace Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
     readonly string _path = Path.Combine(Path.GetTempPath(), "obbeto-" + Guid.NewGuid().ToString("N") + ".xlsx");
+    readonly TestDrawing _d = new TestDrawing();
     readonly Doc _doc;
-    readonly CartogramSettings _s = new CartogramSettings { Name = "Участок <1>" };
+    readonly CartogramSettings _s;
 
     public ExportTests()
     {
-        // Behind the licence check: a Licensed status in LicenseService's one-minute cache.
-        var type = typeof(LicenseService);
-        type.GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static)
-            .SetValue(null, new LicenseStatus { State = LicenseState.Licensed });
-        type.GetField("_cachedAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.UtcNow);
-
         // Two planes over a 40 × 40 square: the proposed one rises across x, so the west is cut, the east filled.
-        _doc = Application.DocumentManager.Add("");
-        using (var tr = _doc.Database.TransactionManager.StartTransaction())
-        {
-            var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(_doc.Database), OpenMode.ForWrite);
-            EntityRef Surface(string name, Func<double, double, double> z)
-            {
-                Point3d P(double x, double y) => new Point3d(x, y, z(x, y));
-                var tin = new TinSurface(name, new[] { (P(0, 0), P(40, 0), P(40, 40)), (P(0, 0), P(40, 40), P(0, 40)) });
-                space.AppendEntity(tin);
-                tr.AddNewlyCreatedDBObject(tin, true);
-                return CivilData.MakeRef(tr, tin.ObjectId);
-            }
-            _s.ExistingSurface = Surface("EG", (x, y) => 100);
-            _s.ProposedSurface = Surface("FG", (x, y) => 99.5 + x / 40);
-            tr.Commit();
-        }
+        _doc = _d.Doc;
+        _s = _d.Settings(_d.AddSurface("EG", 0, 0, 40, 40, (x, y) => 100), _d.AddSurface("FG", 0, 0, 40, 40, (x, y) => 99.5 + x / 40), "Участок <1>");
         _s.Statement.DisplacedRoads = 12;
     }
 

@@ -56,7 +56,7 @@ public static class LabelLeaders
         {
             var id = CivilData.Resolve(db, h);
             if (id.IsNull || !(tr.GetObject(id, OpenMode.ForRead) is MLeader ml)) continue;
-            if (CartogramDrawer.Offset(ml, out var node, out var offset))
+            if (CartogramDrawer.IsVolumeRole(DrawingStore.GetRole(ml)) == volumes && Offset(ml, out var node, out var offset))
                 moved[NodeKey(node)] = offset;
         }
         return moved;
