@@ -25,13 +25,10 @@ namespace Autodesk.Civil.ApplicationServices
 
         public static CivilDocument GetCivilDocument(Database db) => db == null ? null : new CivilDocument(db);
 
-        public ObjectIdCollection GetSurfaceIds() => Ids<Surface>();
-        public ObjectIdCollection GetAlignmentIds() => Ids<Alignment>();
-
-        private ObjectIdCollection Ids<T>()
+        public ObjectIdCollection GetSurfaceIds()
         {
             var ids = new ObjectIdCollection();
-            ids.AddRange(_db.Objects.Where(o => o is T && !o.IsErased).OrderBy(o => o.Handle.Value).Select(o => o.ObjectId));
+            ids.AddRange(_db.Objects.Where(o => o is Surface && !o.IsErased).OrderBy(o => o.Handle.Value).Select(o => o.ObjectId));
             return ids;
         }
     }
@@ -44,8 +41,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal GeneralSurfaceProperties() { }
         public double MinimumCoordinateX { get; internal set; }
         public double MinimumCoordinateY { get; internal set; }
-        public double MaximumCoordinateX { get; internal set; }
-        public double MaximumCoordinateY { get; internal set; }
     }
 
     public abstract class Surface : Entity
@@ -72,7 +67,6 @@ namespace Autodesk.Civil.DatabaseServices
     {
         private readonly List<TinSurfaceTriangle> _triangles;
         internal TinSurfaceTriangleCollection(List<TinSurfaceTriangle> triangles) { _triangles = triangles; }
-        public int Count => _triangles.Count;
         public IEnumerator<TinSurfaceTriangle> GetEnumerator() => _triangles.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -100,7 +94,6 @@ namespace Autodesk.Civil.DatabaseServices
             return new GeneralSurfaceProperties
             {
                 MinimumCoordinateX = points.Min(p => p.X), MinimumCoordinateY = points.Min(p => p.Y),
-                MaximumCoordinateX = points.Max(p => p.X), MaximumCoordinateY = points.Max(p => p.Y),
             };
         }
 
@@ -141,7 +134,6 @@ namespace Autodesk.Civil.DatabaseServices
         public string Name { get; set; }
         public double StartingStation { get; }
         public double EndingStation => StartingStation + _path.Length;
-        public double Length => _path.Length;
 
         /// <summary>Point at a station, moved by the offset to the right of the direction of travel.</summary>
         public void PointLocation(double station, double offset, ref double easting, ref double northing)

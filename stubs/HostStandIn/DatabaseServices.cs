@@ -93,7 +93,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     /// <summary>
     /// A drawing held in memory: objects by hex handle, the default symbol tables and the named objects
-    /// dictionary. A drawing is never read from or written to a file.
+    /// dictionary (always built, whatever the arguments say). A drawing is never read from or written to a file.
     /// </summary>
     public sealed class Database : IDisposable
     {
@@ -517,6 +517,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private List<DBDictionaryEntry> _entries = new List<DBDictionaryEntry>();
 
+        public int Count => _entries.Count;
         public bool Contains(string key) => IndexOf(key) >= 0;
 
         public ObjectId GetAt(string key)

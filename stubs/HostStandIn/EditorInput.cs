@@ -66,9 +66,8 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly TypedValue[] _values;
         public SelectionFilter(TypedValue[] value) { _values = value; }
-        public TypedValue[] GetFilter() => _values;
 
-        /// <summary>Object type names (0), layers (8) and extended data applications (1001), all conditions at once.</summary>
+        /// <summary>Object type names (0) and extended data applications (1001), all conditions at once.</summary>
         internal bool Accepts(Entity e)
         {
             foreach (var v in _values)
@@ -78,7 +77,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 switch (v.TypeCode)
                 {
                     case (int)DxfCode.Start: if (!Any(n => Like(e.DxfName, n))) return false; break;
-                    case (int)DxfCode.LayerName: if (!Any(n => Like(e.Layer, n))) return false; break;
                     case (int)DxfCode.ExtendedDataRegAppName:
                         if (!Any(n => n == "*" ? e.XData != null : e.GetXDataForApplication(n) != null)) return false;
                         break;
@@ -181,8 +179,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
-
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
             while (true)
@@ -206,10 +202,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage(reject);
             }
         }
-
-        public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
-        public PromptSelectionResult GetSelection(SelectionFilter filter) => GetSelection(new PromptSelectionOptions(), filter);
-        public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
         {

@@ -60,11 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => Color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, value);
         }
 
-        public string Layer
-        {
-            get => LayerId.IsNull ? "" : ((LayerTableRecord)LayerId.Object).Name;
-            set => LayerId = ((LayerTable)(Database ?? HostApplicationServices.WorkingDatabase).LayerTableId.Object)[value];
-        }
+        public string Layer => LayerId.IsNull ? "" : ((LayerTableRecord)LayerId.Object).Name;
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
 
@@ -286,7 +282,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public int Degree { get; }
-        public int NumControlPoints => _points.Length;
         public override double StartParam => _knots[Degree];
         public override double EndParam => _knots[_points.Length];
 
@@ -419,13 +414,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth) =>
             _vertices.Insert(index, (point, bulge, startWidth, endWidth));
 
-        public void RemoveVertexAt(int index) => _vertices.RemoveAt(index);
         public Point2d GetPoint2dAt(int index) => _vertices[index].P;
         public Point3d GetPoint3dAt(int index) => new Point3d(_vertices[index].P.X, _vertices[index].P.Y, Elevation);
         public double GetBulgeAt(int index) => _vertices[index].Bulge;
-        public void SetBulgeAt(int index, double bulge) => _vertices[index] = (_vertices[index].P, bulge, _vertices[index].StartWidth, _vertices[index].EndWidth);
-        public double GetStartWidthAt(int index) => _vertices[index].StartWidth;
-        public double GetEndWidthAt(int index) => _vertices[index].EndWidth;
         public double Length => GetDistanceAtParameter(EndParam);
 
         private List<(Point3d, double)> Nodes => _vertices.Select(v => (new Point3d(v.P.X, v.P.Y, Elevation), v.Bulge)).ToList();
@@ -656,7 +647,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color TextColor { get; set; }
         public Color LeaderLineColor { get; set; }
         public ObjectId ArrowSymbolId { get; set; }
-        public int LeaderCount => _arrowPoints.Count;
 
         internal override void TextDefaults(Database db) { TextStyleId = db.Textstyle; TextHeight = db.Textsize; }
 
@@ -694,14 +684,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int GetLeaderIndex(int leaderLineIndex) => leaderLineIndex;
         public void SetDogleg(int leaderIndex, Vector3d direction) => _doglegs[leaderIndex] = direction;
-        public Vector3d GetDogleg(int leaderIndex) => _doglegs[leaderIndex];
         public Point3d GetFirstVertex(int leaderLineIndex) => _arrowPoints[leaderLineIndex];
-
-        public void SetFirstVertex(int leaderLineIndex, Point3d point)
-        {
-            AssertWriteEnabled();
-            _arrowPoints[leaderLineIndex] = point;
-        }
 
         /// <summary>World box of the text content, turned with the text.</summary>
         public Extents3d GetContentGeomExtents()
@@ -759,7 +742,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Associative { get; set; }
         public HatchStyle HatchStyle { get; set; }
         public int NumberOfLoops => _loops.Count;
-        public HatchLoopTypes LoopTypeAt(int index) => _loops[index].Type;
 
         /// <summary>
         /// Takes a predefined pattern that the host's pattern file (acadiso.pat, or acad.pat in English drawings)
@@ -847,7 +829,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public RowsCollection Rows => new RowsCollection(this);
         public ColumnsCollection Columns => new ColumnsCollection(this);
         public CellRange Cells => new CellRange(this, 0, 0, NumRows - 1, NumColumns - 1);
-        public IReadOnlyList<CellRange> MergedCells => Merged;
 
         public void SetSize(int rows, int columns)
         {
@@ -929,7 +910,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Table _t; private readonly int _r, _c;
         internal CellContentsCollection(Table t, int r, int c) { _t = t; _r = r; _c = c; }
-        public int Count => 1;
         public CellContent this[int index] =>
             index == 0 ? new CellContent(_t, _r, _c) : throw new Exception(ErrorStatus.InvalidIndex);
     }

@@ -14,8 +14,6 @@ namespace Autodesk.AutoCAD.Windows
 
     public class PaletteSet
     {
-        private readonly List<(string Name, object Control)> _palettes = new List<(string, object)>();
-
         public PaletteSet(string name, string command, Guid toolId) { Name = name; }
         public string Name { get; set; }
         public bool Visible { get; set; }
@@ -25,9 +23,9 @@ namespace Autodesk.AutoCAD.Windows
         public DockSides Dock { get; set; }
         public DockSides DockEnabled { get; set; }
         public PaletteSetStyles Style { get; set; }
-        public int Count => _palettes.Count;
 
-        public void AddVisual(string name, System.Windows.Media.Visual control) => _palettes.Add((name, control));
+        /// <summary>A console host shows no window, so the control is not shown anywhere.</summary>
+        public void AddVisual(string name, System.Windows.Media.Visual control) { }
     }
 
     /// <summary>Colour dialog answered like a prompt: a Color or an ACI number from the active editor's answers; anything else cancels.</summary>
@@ -106,6 +104,5 @@ namespace Autodesk.Windows
     {
         public System.Windows.Controls.Orientation Orientation { get; set; }
         public System.Windows.Input.ICommand CommandHandler { get; set; }
-        public object CommandParameter { get; set; }
     }
 }

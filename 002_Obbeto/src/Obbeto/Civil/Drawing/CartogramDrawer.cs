@@ -532,7 +532,7 @@ namespace Obbeto.Civil.Drawing
         /// <summary>
         /// Summary table under the cartogram: fill and cut per grid column (from <see cref="CartogramResult.Columns"/>),
         /// totals, an optional hatch legend and notes below the table.
-        /// For a stretching grid the columns follow the grid's pitch and direction; otherwise the table is axis-aligned
+        /// For a regular area grid the columns follow the grid's pitch and direction; otherwise the table is axis-aligned
         /// with a header row of column labels.
         /// </summary>
         private void DrawSummaryTable()
