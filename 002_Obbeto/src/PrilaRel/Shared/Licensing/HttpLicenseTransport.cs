@@ -71,7 +71,7 @@ namespace PrilaRel.Shared.Licensing
             }
         }
 
-        private static string Serialize(object o)
+        internal static string Serialize(object o)
         {
             using (var ms = new MemoryStream())
             {
