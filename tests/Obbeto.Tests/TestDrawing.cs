@@ -97,10 +97,7 @@ public sealed class TestDrawing
     public EntityRef Ref(ObjectId id)
     {
         using (var tr = Db.TransactionManager.StartOpenCloseTransaction())
-        {
-            var o = tr.GetObject(id, OpenMode.ForRead);
-            return new EntityRef { Handle = id.Handle.ToString(), Name = (o as Surface)?.Name ?? (o as Alignment)?.Name ?? o.GetType().Name };
-        }
+            return CivilData.MakeRef(tr, id);
     }
 
     /// <summary>Settings of an area cartogram between two surfaces, the rest at their defaults.</summary>
