@@ -49,7 +49,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 }
             }
             Variables[name] = value;
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
         }
 
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
@@ -62,29 +62,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
-
-        public static event SystemVariableChangedEventHandler SystemVariableChanged
-        {
-            add => Core.Application.SystemVariableChanged += value;
-            remove => Core.Application.SystemVariableChanged -= value;
-        }
-
-        public static event EventHandler Idle
-        {
-            add => Core.Application.Idle += value;
-            remove => Core.Application.Idle -= value;
-        }
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
 
     public sealed class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
+        public SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
@@ -97,11 +82,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public delegate void DocumentDestroyedEventHandler(object sender, DocumentDestroyedEventArgs e);
 
-    public sealed class DocumentDestroyedEventArgs : EventArgs
-    {
-        public DocumentDestroyedEventArgs(string fileName) { FileName = fileName; }
-        public string FileName { get; }
-    }
+    public sealed class DocumentDestroyedEventArgs : EventArgs { }
 
     public sealed class DocumentCollection : IEnumerable<Document>
     {
@@ -139,7 +120,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             _documents.Remove(doc);
             if (_active == doc) MdiActiveDocument = _documents.LastOrDefault();
-            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(doc.Name));
+            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs());
         }
 
         public Document GetDocument(Database db) => _documents.FirstOrDefault(d => d.Database == db);

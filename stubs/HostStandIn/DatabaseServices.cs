@@ -13,18 +13,17 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead, ForWrite }
 
     public enum DxfCode
     {
-        Start = 0, Text = 1, XCoordinate = 10, Int16 = 70,
-        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataXCoordinate = 1010,
-        ExtendedDataWorldXCoordinate = 1011, ExtendedDataWorldXDisp = 1012, ExtendedDataWorldXDir = 1013,
+        Start = 0, Text, XCoordinate, Int16, ExtendedDataAsciiString,
+        ExtendedDataRegAppName = 1001, ExtendedDataXCoordinate, ExtendedDataWorldXCoordinate, ExtendedDataWorldXDir,
     }
 
-    public enum MeasurementValue { English = 0, Metric = 1 }
+    public enum MeasurementValue { English, Metric }
 
-    public enum FindFileHint { Default = 0, FontFile = 1, PatternFile = 6 }
+    public enum FindFileHint { Default, PatternFile }
 
     public struct Handle
     {
@@ -56,7 +55,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
         public short TypeCode { get; }
         public object Value { get; }
-        public override string ToString() => "(" + TypeCode + "," + Value + ")";
     }
 
     public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
@@ -80,7 +78,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class AnnotationScale
     {
         /// <summary>Paper units per drawing unit.</summary>
-        public double Scale { get; set; } = 1;
+        public double Scale { get; } = 1;
     }
 
     public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
@@ -103,23 +101,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager(this);
-            NamedObjectsDictionaryId = Register(new DBDictionary(), ObjectId.Null);
-            BlockTableId = Register(new BlockTable(), ObjectId.Null);
-            LayerTableId = Register(new LayerTable(), ObjectId.Null);
-            LinetypeTableId = Register(new LinetypeTable(), ObjectId.Null);
-            TextStyleTableId = Register(new TextStyleTable(), ObjectId.Null);
-            RegAppTableId = Register(new RegAppTable(), ObjectId.Null);
+            NamedObjectsDictionaryId = Register(new DBDictionary());
+            BlockTableId = Register(new BlockTable());
+            LayerTableId = Register(new LayerTable());
+            LinetypeTableId = Register(new LinetypeTable());
+            TextStyleTableId = Register(new TextStyleTable());
+            RegAppTableId = Register(new RegAppTable());
             Table(BlockTableId).Insert(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             Table(BlockTableId).Insert(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
-            ByBlockLinetype = Table(LinetypeTableId).Insert(new LinetypeTableRecord { Name = "ByBlock" });
+            Table(LinetypeTableId).Insert(new LinetypeTableRecord { Name = "ByBlock" });
             ByLayerLinetype = Table(LinetypeTableId).Insert(new LinetypeTableRecord { Name = "ByLayer" });
-            ContinuousLinetype = Table(LinetypeTableId).Insert(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
+            ContinuousLinetype = Table(LinetypeTableId).Insert(new LinetypeTableRecord { Name = "Continuous" });
             Clayer = Table(LayerTableId).Insert(new LayerTableRecord { Name = "0" });
             Textstyle = Table(TextStyleTableId).Insert(new TextStyleTableRecord { Name = "Standard" });
             Table(RegAppTableId).Insert(new RegAppTableRecord { Name = "ACAD" });
             var styles = new DBDictionary();
             ((DBDictionary)NamedObjectsDictionaryId.Object).Insert("ACAD_TABLESTYLE", styles);
-            Tablestyle = styles.Insert("Standard", new TableStyle { Name = "Standard" });
+            Tablestyle = styles.Insert("Standard", new TableStyle());
         }
 
         public TransactionManager TransactionManager { get; }
@@ -131,15 +129,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId RegAppTableId { get; }
         public ObjectId ContinuousLinetype { get; }
         public ObjectId ByLayerLinetype { get; }
-        public ObjectId ByBlockLinetype { get; }
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
         public ObjectId Tablestyle { get; set; }
-        public double Textsize { get; set; } = 2.5;
-        public double Ltscale { get; set; } = 1;
-        public AnnotationScale Cannoscale { get; set; } = new AnnotationScale();
-        public MeasurementValue Measurement { get; set; } = MeasurementValue.Metric;
-        public string Filename { get; set; } = "";
+        public double Textsize { get; } = 2.5;
+        public double Ltscale { get; } = 1;
+        public AnnotationScale Cannoscale { get; } = new AnnotationScale();
+        public MeasurementValue Measurement { get; } = MeasurementValue.Metric;
 
         /// <summary>Raised for every object a transaction opened for write, when that transaction commits.</summary>
         public event ObjectEventHandler ObjectModified;
@@ -170,11 +166,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (double.TryParse(part.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var dash))
                         length += Math.Abs(dash);
                 var table = Table(LinetypeTableId);
-                table.Insert(new LinetypeTableRecord
-                {
-                    Name = name.Trim(), PatternLength = length,
-                    AsciiDescription = comma < 0 ? "" : head.Substring(comma + 1).Trim(),
-                });
+                table.Insert(new LinetypeTableRecord { Name = name.Trim(), PatternLength = length });
                 return;
             }
             throw new Exception(ErrorStatus.UndefinedLineType, "Тип линии «" + linetypeName + "» не найден в " + fileName);
@@ -186,13 +178,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private SymbolTable Table(ObjectId id) => (SymbolTable)id.Object;
 
-        /// <summary>Gives the object a handle and an owner and lets the running transaction know of it.</summary>
-        internal ObjectId Register(DBObject o, ObjectId owner)
+        /// <summary>Gives the object a handle and lets the running transaction know of it.</summary>
+        internal ObjectId Register(DBObject o)
         {
             if (o.Database != null) throw new Exception(ErrorStatus.AlreadyInDb);
             o.Database = this;
             o.Handle = new Handle(_nextHandle++);
-            o.OwnerId = owner;
             _objects.Add(o.Handle.Value, o);
             TransactionManager.TopTransaction?.Track(o, true);
             o.OnAppended();
@@ -214,7 +205,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Database Database { get; internal set; }
         public Handle Handle { get; internal set; }
-        public ObjectId OwnerId { get; internal set; }
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
         public bool IsErased { get; private set; }
         internal bool WriteEnabled { get; set; }
@@ -270,7 +260,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static bool AppIs(TypedValue[] data, string app) =>
             string.Equals((string)data[0].Value, app, StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>Moves world points (1011), displacements (1012) and directions (1013) of the extended data.</summary>
+        /// <summary>Moves world points and directions of the extended data.</summary>
         internal void TransformXData(Matrix3d m)
         {
             foreach (var data in _xdata)
@@ -281,7 +271,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     switch ((DxfCode)data[i].TypeCode)
                     {
                         case DxfCode.ExtendedDataWorldXCoordinate: p = p.TransformBy(m); break;
-                        case DxfCode.ExtendedDataWorldXDisp: p = Point3d.Origin + v.TransformBy(m); break;
                         case DxfCode.ExtendedDataWorldXDir:
                             v = v.TransformBy(m);
                             p = Point3d.Origin + (v.Length > 0 ? v.GetNormal() : v);
@@ -449,7 +438,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal ObjectId Insert(SymbolTableRecord record)
         {
-            var id = Database.Register(record, ObjectId);
+            var id = Database.Register(record);
             _records.Add(id);
             return id;
         }
@@ -478,7 +467,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
-        public string AsciiDescription { get; set; } = "";
         public double PatternLength { get; set; }
     }
 
@@ -496,7 +484,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId AppendEntity(Entity entity)
         {
             AssertWriteEnabled();
-            var id = Database.Register(entity, ObjectId);
+            var id = Database.Register(entity);
             entity.WriteEnabled = true;
             _entities.Add(id);
             return id;
@@ -535,8 +523,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal ObjectId Insert(string key, DBObject value)
         {
-            var id = value.Database == null ? Database.Register(value, ObjectId) : value.ObjectId;
-            value.OwnerId = ObjectId;
+            var id = value.Database == null ? Database.Register(value) : value.ObjectId;
             int i = IndexOf(key);
             if (i >= 0) _entries[i] = new DBDictionaryEntry(_entries[i].Key, id);
             else _entries.Add(new DBDictionaryEntry(key, id));
@@ -569,10 +556,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class TableStyle : DBObject
-    {
-        public string Name { get; set; }
-    }
+    public sealed class TableStyle : DBObject { }
 
     public static class SymbolUtilityServices
     {
@@ -580,7 +564,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ((BlockTable)db.BlockTableId.Object)[BlockTableRecord.ModelSpace];
     }
 
-    /// <summary>Host services: the working database and the file search (drawing folder, current and program folders).</summary>
+    /// <summary>Host services: the working database and the file search (current and program folders).</summary>
     public class HostApplicationServices
     {
         public static HostApplicationServices Current { get; } = new HostApplicationServices();
@@ -588,12 +572,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string FindFile(string fileName, Database database, FindFileHint hint)
         {
-            var folders = new[]
-            {
-                string.IsNullOrEmpty(database?.Filename) ? null : Path.GetDirectoryName(Path.GetFullPath(database.Filename)),
-                Environment.CurrentDirectory, AppDomain.CurrentDomain.BaseDirectory,
-            };
-            foreach (var folder in folders.Where(f => f != null))
+            foreach (var folder in new[] { Environment.CurrentDirectory, AppDomain.CurrentDomain.BaseDirectory })
             {
                 var path = Path.Combine(folder, fileName);
                 if (File.Exists(path)) return Path.GetFullPath(path);

@@ -14,7 +14,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { Cancel = -5002, Error = -5001, Keyword = -5005, None = 5000, OK = 5100, Modeless = 5027, Other = 5028 }
+    public enum PromptStatus { Cancel, Error, Keyword, None, OK }
 
     public sealed class KeywordCollection : List<string>
     {
@@ -59,7 +59,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public sealed class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "\nВыберите объекты: ";
-        public string MessageForRemoval { get; set; } = "\nУдалите объекты: ";
     }
 
     public sealed class SelectionFilter
@@ -94,7 +93,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly ObjectId[] _ids;
         internal SelectionSet(ObjectId[] ids) { _ids = ids; }
-        public int Count => _ids.Length;
         public ObjectId[] GetObjectIds() => (ObjectId[])_ids.Clone();
     }
 
@@ -136,7 +134,7 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>Where messages and prompts go.</summary>
         public TextWriter Output { get; set; } = Console.Out;
 
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
+        public Matrix3d CurrentUserCoordinateSystem { get; } = Matrix3d.Identity;
 
         public void WriteMessage(string message, params object[] parameter) =>
             Output.Write(parameter.Length == 0 ? message : string.Format(message, parameter));

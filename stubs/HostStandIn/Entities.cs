@@ -11,39 +11,29 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
+    /// <summary>Lineweights in hundredths of a millimetre; any standard weight may be cast from its number.</summary>
     public enum LineWeight
     {
-        ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1,
-        LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9, LineWeight013 = 13, LineWeight015 = 15,
-        LineWeight018 = 18, LineWeight020 = 20, LineWeight025 = 25, LineWeight030 = 30, LineWeight035 = 35,
-        LineWeight040 = 40, LineWeight050 = 50, LineWeight053 = 53, LineWeight060 = 60, LineWeight070 = 70,
-        LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100, LineWeight106 = 106, LineWeight120 = 120,
-        LineWeight140 = 140, LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211,
+        ByLineWeightDefault = -2, ByLayer = -1,
+        LineWeight000 = 0, LineWeight018 = 18, LineWeight025 = 25, LineWeight050 = 50, LineWeight060 = 60,
     }
 
-    public enum AttachmentPoint
-    {
-        TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6,
-        BottomLeft = 7, BottomCenter = 8, BottomRight = 9, BaseLeft = 10, BaseCenter = 11, BaseRight = 12,
-    }
+    /// <summary>Numbered from 1 row by row, three columns to a row (top, middle, bottom, base): text placement works from this order.</summary>
+    public enum AttachmentPoint { TopLeft = 1, MiddleLeft = 4, BaseLeft = 10 }
 
-    public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
-    public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
-    public enum ContentType { NoneContent = 0, BlockContent = 1, MTextContent = 2, ToleranceContent = 3 }
-    public enum TextAngleType { ParallelToLastLeaderLine = 0, HorizontalAngle = 1, InsertAngle = 2 }
-    public enum TextAttachmentDirection { Horizontal = 0, Vertical = 1 }
-    public enum LeaderType { InVisibleLeader = 0, StraightLeader = 1, SplineLeader = 2 }
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
-    public enum HatchStyle { Normal = 0, Outer = 1, Ignore = 2 }
+    public enum Poly2dType { SimplePoly }
+    public enum Poly3dType { }
+    public enum ContentType { MTextContent }
+    public enum TextAngleType { HorizontalAngle }
+    public enum TextAttachmentDirection { Horizontal }
+    public enum LeaderType { InVisibleLeader, StraightLeader }
+    public enum HatchPatternType { PreDefined }
+    public enum HatchStyle { Normal }
 
     [Flags]
-    public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
+    public enum HatchLoopTypes { Default = 0, External = 1 }
 
-    public enum CellAlignment
-    {
-        TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6,
-        BottomLeft = 7, BottomCenter = 8, BottomRight = 9,
-    }
+    public enum CellAlignment { MiddleLeft, MiddleCenter }
 
     public abstract class Entity : DBObject
     {
@@ -61,8 +51,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string Layer => LayerId.IsNull ? "" : ((LayerTableRecord)LayerId.Object).Name;
-
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
 
         public void SetDatabaseDefaults(Database db)
         {
@@ -113,8 +101,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual void MoveOwnGripPointsAt(GripDataCollection grips, Vector3d offset) { }
     }
 
-    [Flags] public enum GetGripPointsFlags { GripPointsOnly = 1, DisableRubberbandLine = 2 }
-    [Flags] public enum MoveGripPointsFlags { Polar = 1, Osnapped = 2 }
+    [Flags] public enum GetGripPointsFlags { GripPointsOnly = 1 }
+    [Flags] public enum MoveGripPointsFlags { }
 
     public class GripData
     {
@@ -146,8 +134,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual bool IsClosed => StartPoint.DistanceTo(EndPoint) < 1e-10;
         public abstract double StartParam { get; }
         public abstract double EndParam { get; }
-        public virtual Point3d StartPoint { get => GetPointAtParameter(StartParam); set => throw new NotSupportedException(); }
-        public virtual Point3d EndPoint { get => GetPointAtParameter(EndParam); set => throw new NotSupportedException(); }
+        public virtual Point3d StartPoint => GetPointAtParameter(StartParam);
+        public virtual Point3d EndPoint => GetPointAtParameter(EndParam);
         public abstract Point3d GetPointAtParameter(double param);
         public abstract Vector3d GetFirstDerivative(double param);
         public Point3d GetPointAtDist(double dist) => GetPointAtParameter(GetParameterAtDistance(dist));
@@ -180,12 +168,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Line : Curve
     {
-        public Line() { }
         public Line(Point3d start, Point3d end) { Start = start; End = end; }
         private Point3d Start { get; set; }
         private Point3d End { get; set; }
-        public override Point3d StartPoint { get => Start; set => Start = value; }
-        public override Point3d EndPoint { get => End; set => End = value; }
+        public override Point3d StartPoint => Start;
+        public override Point3d EndPoint => End;
         public double Length => Start.DistanceTo(End);
         public override double StartParam => 0;
         public override double EndParam => Length;
@@ -402,12 +389,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public new bool Closed { get; set; }
         internal override bool IsClosed => Closed;
         public bool Plinegen { get; set; }
-        public double Elevation { get; set; }
         public int NumberOfVertices => _vertices.Count;
 
         public double ConstantWidth
         {
-            get => _vertices.Count == 0 ? 0 : _vertices[0].StartWidth;
             set { for (int i = 0; i < _vertices.Count; i++) _vertices[i] = (_vertices[i].P, _vertices[i].Bulge, value, value); }
         }
 
@@ -415,11 +400,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _vertices.Insert(index, (point, bulge, startWidth, endWidth));
 
         public Point2d GetPoint2dAt(int index) => _vertices[index].P;
-        public Point3d GetPoint3dAt(int index) => new Point3d(_vertices[index].P.X, _vertices[index].P.Y, Elevation);
         public double GetBulgeAt(int index) => _vertices[index].Bulge;
         public double Length => GetDistanceAtParameter(EndParam);
 
-        private List<(Point3d, double)> Nodes => _vertices.Select(v => (new Point3d(v.P.X, v.P.Y, Elevation), v.Bulge)).ToList();
+        private List<(Point3d, double)> Nodes => _vertices.Select(v => (new Point3d(v.P.X, v.P.Y, 0), v.Bulge)).ToList();
         public override double StartParam => 0;
         public override double EndParam => Segments.Count(_vertices.Count, Closed);
         public override Point3d GetPointAtParameter(double param) => Segments.Point(Nodes, Closed, param);
@@ -431,7 +415,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             for (int i = 0; i < _vertices.Count; i++)
             {
-                var p = GetPoint3dAt(i).TransformBy(m);
+                var p = new Point3d(_vertices[i].P.X, _vertices[i].P.Y, 0).TransformBy(m);
                 _vertices[i] = (new Point2d(p.X, p.Y), _vertices[i].Bulge, _vertices[i].StartWidth, _vertices[i].EndWidth);
             }
         }
@@ -455,7 +439,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
     }
 
-    /// <summary>Old-style polyline whose vertices are objects of their own; a fit or spline type is measured through its vertices.</summary>
+    /// <summary>Old-style polyline whose vertices are objects of their own.</summary>
     public sealed class Polyline2d : Curve, IEnumerable<ObjectId>
     {
         private List<Vertex2d> _vertices = new List<Vertex2d>();
@@ -475,7 +459,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void OnAppended()
         {
-            foreach (var v in _vertices) Database.Register(v, ObjectId);
+            foreach (var v in _vertices) Database.Register(v);
         }
 
         private List<(Point3d, double)> Nodes => _vertices.Where(v => !v.IsErased).Select(v => (v.Position, v.Bulge)).ToList();
@@ -507,7 +491,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void OnAppended()
         {
-            foreach (var v in _vertices) Database.Register(v, ObjectId);
+            foreach (var v in _vertices) Database.Register(v);
         }
 
         private List<(Point3d, double)> Nodes => _vertices.Where(v => !v.IsErased).Select(v => (v.Position, 0.0)).ToList();
@@ -613,7 +597,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void TextDefaults(Database db) { TextStyleId = db.Textstyle; TextHeight = db.Textsize; }
 
-        public string Text => string.Join("\r\n", TextMeasure.Lines(Contents, TextHeight).Select(l => l.Text));
         public double ActualWidth => TextMeasure.Lines(Contents, TextHeight).Max(l => l.Width);
         public double ActualHeight => TextHeight * (1 + (TextMeasure.Lines(Contents, TextHeight).Count - 1) * TextMeasure.LineSpacing);
 
@@ -656,16 +639,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { AssertWriteEnabled(); _leaderLineType = value; }
         }
 
-        /// <summary>A copy of the content, placed at the text location.</summary>
+        /// <summary>Takes a copy of the content; its location becomes the text location.</summary>
         public MText MText
         {
-            get
-            {
-                if (_content == null) return null;
-                var copy = _content.Copy();
-                copy.Location = _textLocation;
-                return copy;
-            }
             set { _content = value?.Copy(); if (value != null) _textLocation = value.Location; }
         }
 
@@ -735,52 +711,34 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private List<(HatchLoopTypes Type, Point2d[] Points, double[] Bulges)> _loops = new List<(HatchLoopTypes, Point2d[], double[])>();
 
-        public string PatternName { get; private set; } = "";
-        public HatchPatternType PatternType { get; private set; }
         public double PatternScale { get; set; } = 1;
         public double PatternAngle { get; set; }
         public bool Associative { get; set; }
         public HatchStyle HatchStyle { get; set; }
-        public int NumberOfLoops => _loops.Count;
 
         /// <summary>
-        /// Takes a predefined pattern that the host's pattern file (acadiso.pat, or acad.pat in English drawings)
-        /// holds; when no pattern file is on the search path the name is taken as given.
+        /// Takes a predefined pattern that the host's pattern file (acadiso.pat) holds; when no pattern file is on
+        /// the search path any name is taken.
         /// </summary>
         public void SetHatchPattern(HatchPatternType patternType, string patternName)
         {
             if (patternType == HatchPatternType.PreDefined && !string.Equals(patternName, "SOLID", StringComparison.OrdinalIgnoreCase))
             {
                 var db = Database ?? HostApplicationServices.WorkingDatabase;
-                string file = db?.Measurement == MeasurementValue.English ? "acad.pat" : "acadiso.pat", path = null;
-                try { path = HostApplicationServices.Current.FindFile(file, db, FindFileHint.PatternFile); }
+                string path = null;
+                try { path = HostApplicationServices.Current.FindFile("acadiso.pat", db, FindFileHint.PatternFile); }
                 catch (Exception) { }
                 if (path != null && !System.IO.File.ReadLines(path).Any(l =>
                         l.StartsWith("*" + patternName + ",", StringComparison.OrdinalIgnoreCase)
                         || string.Equals(l.Trim(), "*" + patternName, StringComparison.OrdinalIgnoreCase)))
                     throw new Exception(ErrorStatus.InvalidInput, "Образец штриховки «" + patternName + "» не найден");
             }
-            PatternType = patternType;
-            PatternName = patternName;
         }
 
         public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertices, DoubleCollection bulges) =>
             _loops.Add((loopType, vertices.ToArray(), bulges.ToArray()));
 
         public void EvaluateHatch(bool underestimateNumLines) { }
-
-        /// <summary>Hatched area: loop areas signed by orientation (holes run clockwise), straight segments.</summary>
-        public double Area
-        {
-            get
-            {
-                double sum = 0;
-                foreach (var loop in _loops)
-                    for (int i = 0, j = loop.Points.Length - 1; i < loop.Points.Length; j = i++)
-                        sum += (loop.Points[j].X * loop.Points[i].Y - loop.Points[i].X * loop.Points[j].Y) / 2;
-                return Math.Abs(sum);
-            }
-        }
     }
 
     // ------------------------------------------------------------------ table
@@ -825,7 +783,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumRows => RowHeights.Length;
         public int NumColumns => ColumnWidths.Length;
         public double Height => RowHeights.Sum();
-        public double Width => ColumnWidths.Sum();
         public RowsCollection Rows => new RowsCollection(this);
         public ColumnsCollection Columns => new ColumnsCollection(this);
         public CellRange Cells => new CellRange(this, 0, 0, NumRows - 1, NumColumns - 1);
@@ -902,7 +859,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double? TextHeight { get => _t.CellTextHeights[_r, _c]; set => _t.CellTextHeights[_r, _c] = value; }
         public ObjectId? TextStyleId { get => _t.CellTextStyles[_r, _c]; set => _t.CellTextStyles[_r, _c] = value; }
         public CellAlignment? Alignment { get => _t.CellAlignments[_r, _c]; set => _t.CellAlignments[_r, _c] = value; }
-        public bool? IsMerged => _t.Merged.Any(m => m.Holds(_r, _c));
         public CellContentsCollection Contents => new CellContentsCollection(_t, _r, _c);
     }
 

@@ -12,47 +12,37 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [Flags]
-    public enum CommandFlags { Modal = 0, UsePickSet = 2 }
+    public enum CommandFlags { Modal = 0, UsePickSet = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string globalName) : this(null, globalName, CommandFlags.Modal) { }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
-        {
-            GroupName = groupName; GlobalName = globalName; Flags = flags;
-        }
-        public string GroupName { get; }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GlobalName = globalName; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     public enum ErrorStatus
     {
-        OK = 0, InvalidInput, KeyNotFound, DuplicateKey, NotOpenForWrite, WasErased, RegappIdNotFound,
+        InvalidInput, KeyNotFound, DuplicateKey, NotOpenForWrite, WasErased, RegappIdNotFound,
         FileNotFound, UndefinedLineType, InvalidIndex, AlreadyInDb, NotInDatabase, NullObjectId,
     }
 
     public class Exception : System.Exception
     {
-        public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
-        public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
-        public ErrorStatus ErrorStatus { get; }
+        public Exception(ErrorStatus status) : base(status.ToString()) { }
+        public Exception(ErrorStatus status, string message) : base(message) { }
     }
 
     public class RXObject : IDisposable
     {
         public static RXClass GetClass(Type type) => new RXClass(type);
-        public bool IsDisposed { get; private set; }
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 
     public sealed class RXClass
     {
         internal RXClass(Type type) { Type = type; }
         internal Type Type { get; }
-        public string Name => Type.Name;
         public override bool Equals(object obj) => obj is RXClass c && c.Type == Type;
         public override int GetHashCode() => Type.GetHashCode();
     }
@@ -73,15 +63,12 @@ namespace Autodesk.AutoCAD.Runtime
 
         public void SetXDataFilter(string applicationName) { _xdataApplication = applicationName; }
 
-        public virtual bool IsApplicable(RXObject overruledSubject) => true;
-
         internal static T Find<T>(DatabaseServices.DBObject subject) where T : Overrule
         {
             if (!Overruling) return null;
             foreach (var (c, o) in Registered)
                 if (o is T t && c.Type.IsInstanceOfType(subject)
-                    && (o._xdataApplication == null || subject.GetXDataForApplication(o._xdataApplication) != null)
-                    && o.IsApplicable(subject))
+                    && (o._xdataApplication == null || subject.GetXDataForApplication(o._xdataApplication) != null))
                     return t;
             return null;
         }
@@ -90,7 +77,7 @@ namespace Autodesk.AutoCAD.Runtime
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod : byte { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195, Foreground = 197, None = 200 }
+    public enum ColorMethod { ByLayer, ByBlock, ByColor, ByAci }
 
     public sealed class Color
     {
@@ -138,8 +125,7 @@ namespace Autodesk.AutoCAD.Colors
 
     public struct Transparency
     {
-        public Transparency(byte alpha) { Alpha = alpha; }
-        public byte Alpha { get; }
+        public Transparency(byte alpha) { }
     }
 }
 
@@ -147,7 +133,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 {
     public abstract class Drawable : Runtime.RXObject { }
 
-    public enum TransientDrawingMode { Main = 0, Highlight = 1, DirectShortTerm = 2, DirectTopmost = 3, Contrast = 4 }
+    public enum TransientDrawingMode { DirectTopmost }
 
     /// <summary>Temporary graphics shown over the drawing; the stand-in keeps the list of what is shown.</summary>
     public sealed class TransientManager
@@ -166,8 +152,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public struct FontDescriptor
     {
-        public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily) { TypeFace = typeface; }
-        public string TypeFace { get; }
+        public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily) { }
     }
 }
 

@@ -7,20 +7,19 @@ using Autodesk.AutoCAD.Colors;
 namespace Autodesk.AutoCAD.Windows
 {
     [Flags]
-    public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
+    public enum DockSides { None = 0, Left = 1, Right = 2 }
 
     [Flags]
-    public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, NameEditable = 16, Snappable = 32, ShowTabForSingle = 64 }
+    public enum PaletteSetStyles { ShowPropertiesMenu = 1, ShowAutoHideButton = 2, ShowCloseButton = 4 }
 
     public class PaletteSet
     {
-        public PaletteSet(string name, string command, Guid toolId) { Name = name; }
-        public string Name { get; set; }
+        public PaletteSet(string name, string command, Guid toolId) { }
         public bool Visible { get; set; }
         public System.Drawing.Size Size { get; set; } = new System.Drawing.Size(300, 500);
         public System.Drawing.Size MinimumSize { get; set; }
         public System.Drawing.Point Location { get; set; }
-        public DockSides Dock { get; set; }
+        public DockSides Dock { get; }
         public DockSides DockEnabled { get; set; }
         public PaletteSetStyles Style { get; set; }
 
@@ -48,22 +47,18 @@ namespace Autodesk.AutoCAD.Windows
 
 namespace Autodesk.Windows
 {
-    public enum RibbonItemSize { Standard = 0, Large = 1 }
+    public enum RibbonItemSize { Large }
 
     public static class ComponentManager
     {
         /// <summary>The ribbon; a console host has none.</summary>
-        public static RibbonControl Ribbon { get; internal set; }
+        public static RibbonControl Ribbon { get; }
 #pragma warning disable CS0067 // a console host creates no ribbon items
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
 #pragma warning restore CS0067
     }
 
-    public sealed class RibbonItemEventArgs : EventArgs
-    {
-        public RibbonItemEventArgs(RibbonItem item) { Item = item; }
-        public RibbonItem Item { get; }
-    }
+    public sealed class RibbonItemEventArgs : EventArgs { }
 
     public class RibbonControl
     {

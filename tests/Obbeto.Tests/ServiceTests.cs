@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Obbeto.Civil.CivilIo;
 using Obbeto.Civil.Drawing;
 using Obbeto.Civil.Model;
@@ -38,11 +39,11 @@ public class ServiceTests
 
     static List<string> Roles(TestDrawing d, CartogramSettings s) => d.Entities(s).Select(DrawingStore.GetRole).ToList();
 
-    static void AssertSummary(ResultSummary r, double fill, double cut, double area)
+    static void AssertSummary(ResultSummary r, double fill, double cut, double area, int precision = 6)
     {
-        Assert.Equal(fill, r.Fill, 6);
-        Assert.Equal(cut, r.Cut, 6);
-        Assert.Equal(area, r.Area, 6);
+        Assert.Equal(fill, r.Fill, precision);
+        Assert.Equal(cut, r.Cut, precision);
+        Assert.Equal(area, r.Area, precision);
     }
 
     [Fact]
@@ -94,6 +95,19 @@ public class ServiceTests
         var hole = Volume(55, 70, 20);
         AssertSummary(r, fill - hole.Fill, cut, 80 * 50 - 15 * 20);
         Assert.Equal(2, Roles(d, s).Count(role => role == "boundary"));
+    }
+
+    [Fact]
+    public void AreaCartogramWithinACircle()
+    {
+        var d = new TestDrawing();
+        var s = d.Settings(d.AddSurface("EG", 0, 0, 100, 100, (x, y) => 100), d.AddSurface("FG", 0, 0, 100, 100, (x, y) => 100 + 0.01 * (x - 50)));
+        s.Boundary = BoundaryMode.Polylines;
+        s.OuterBoundaries.Add(d.Ref(d.Add(new Circle(new Point3d(50, 50, 0), Vector3d.ZAxis, 30))));
+        var r = CartogramService.Build(d.Doc, s);
+
+        // π·30² m², and 0.01·(2/3)·30³ m³ of fill on one half and of cut on the other.
+        AssertSummary(r, 180, 180, System.Math.PI * 900, 0);
     }
 
     [Fact]
