@@ -267,12 +267,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 for (int i = 0; i < data.Length; i++)
                 {
                     if (!(data[i].Value is Point3d p)) continue;
-                    var v = p.GetAsVector();
                     switch ((DxfCode)data[i].TypeCode)
                     {
                         case DxfCode.ExtendedDataWorldXCoordinate: p = p.TransformBy(m); break;
                         case DxfCode.ExtendedDataWorldXDir:
-                            v = v.TransformBy(m);
+                            var v = p.GetAsVector().TransformBy(m);
                             p = Point3d.Origin + (v.Length > 0 ? v.GetNormal() : v);
                             break;
                         default: continue;

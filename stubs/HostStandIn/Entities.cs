@@ -377,7 +377,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class Polyline : Curve
+    /// <summary>A curve through its vertices, joined by straight and bulged segments.</summary>
+    public abstract class SegmentedCurve : Curve
+    {
+        public new bool Closed { get; set; }
+        internal override bool IsClosed => Closed;
+        /// <summary>Vertices with the bulge of the segment that starts at each.</summary>
+        internal abstract List<(Point3d, double)> Nodes { get; }
+
+        public override double StartParam => 0;
+        public override double EndParam => Segments.Count(Nodes.Count, Closed);
+        public override Point3d GetPointAtParameter(double param) => Segments.Point(Nodes, Closed, param);
+        public override Vector3d GetFirstDerivative(double param) => Segments.Derivative(Nodes, Closed, param);
+        public override double GetDistanceAtParameter(double param) => Segments.Distance(Nodes, Closed, param);
+        public override double GetParameterAtDistance(double dist) => Segments.Parameter(Nodes, Closed, dist);
+    }
+
+    public sealed class Polyline : SegmentedCurve
     {
         private List<(Point2d P, double Bulge, double StartWidth, double EndWidth)> _vertices =
             new List<(Point2d, double, double, double)>();
@@ -386,8 +402,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Polyline(int vertices) { }
 
         internal override string DxfName => "LWPOLYLINE";
-        public new bool Closed { get; set; }
-        internal override bool IsClosed => Closed;
         public bool Plinegen { get; set; }
         public int NumberOfVertices => _vertices.Count;
 
@@ -403,13 +417,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double GetBulgeAt(int index) => _vertices[index].Bulge;
         public double Length => GetDistanceAtParameter(EndParam);
 
-        private List<(Point3d, double)> Nodes => _vertices.Select(v => (new Point3d(v.P.X, v.P.Y, 0), v.Bulge)).ToList();
-        public override double StartParam => 0;
-        public override double EndParam => Segments.Count(_vertices.Count, Closed);
-        public override Point3d GetPointAtParameter(double param) => Segments.Point(Nodes, Closed, param);
-        public override Vector3d GetFirstDerivative(double param) => Segments.Derivative(Nodes, Closed, param);
-        public override double GetDistanceAtParameter(double param) => Segments.Distance(Nodes, Closed, param);
-        public override double GetParameterAtDistance(double dist) => Segments.Parameter(Nodes, Closed, dist);
+        internal override List<(Point3d, double)> Nodes => _vertices.Select(v => (new Point3d(v.P.X, v.P.Y, 0), v.Bulge)).ToList();
 
         internal override void TransformGeometry(Matrix3d m)
         {
@@ -440,7 +448,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Old-style polyline whose vertices are objects of their own.</summary>
-    public sealed class Polyline2d : Curve, IEnumerable<ObjectId>
+    public sealed class Polyline2d : SegmentedCurve, IEnumerable<ObjectId>
     {
         private List<Vertex2d> _vertices = new List<Vertex2d>();
 
@@ -454,27 +462,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "POLYLINE";
         public Poly2dType PolyType { get; set; }
-        public new bool Closed { get; set; }
-        internal override bool IsClosed => Closed;
 
         internal override void OnAppended()
         {
             foreach (var v in _vertices) Database.Register(v);
         }
 
-        private List<(Point3d, double)> Nodes => _vertices.Where(v => !v.IsErased).Select(v => (v.Position, v.Bulge)).ToList();
-        public override double StartParam => 0;
-        public override double EndParam => Segments.Count(Nodes.Count, Closed);
-        public override Point3d GetPointAtParameter(double param) => Segments.Point(Nodes, Closed, param);
-        public override Vector3d GetFirstDerivative(double param) => Segments.Derivative(Nodes, Closed, param);
-        public override double GetDistanceAtParameter(double param) => Segments.Distance(Nodes, Closed, param);
-        public override double GetParameterAtDistance(double dist) => Segments.Parameter(Nodes, Closed, dist);
+        internal override List<(Point3d, double)> Nodes => _vertices.Where(v => !v.IsErased).Select(v => (v.Position, v.Bulge)).ToList();
 
         public IEnumerator<ObjectId> GetEnumerator() => _vertices.Where(v => !v.IsErased).Select(v => v.ObjectId).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class Polyline3d : Curve, IEnumerable<ObjectId>
+    public sealed class Polyline3d : SegmentedCurve, IEnumerable<ObjectId>
     {
         private List<PolylineVertex3d> _vertices = new List<PolylineVertex3d>();
 
@@ -486,21 +486,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "POLYLINE";
         public Poly3dType PolyType { get; set; }
-        public new bool Closed { get; set; }
-        internal override bool IsClosed => Closed;
 
         internal override void OnAppended()
         {
             foreach (var v in _vertices) Database.Register(v);
         }
 
-        private List<(Point3d, double)> Nodes => _vertices.Where(v => !v.IsErased).Select(v => (v.Position, 0.0)).ToList();
-        public override double StartParam => 0;
-        public override double EndParam => Segments.Count(Nodes.Count, Closed);
-        public override Point3d GetPointAtParameter(double param) => Segments.Point(Nodes, Closed, param);
-        public override Vector3d GetFirstDerivative(double param) => Segments.Derivative(Nodes, Closed, param);
-        public override double GetDistanceAtParameter(double param) => Segments.Distance(Nodes, Closed, param);
-        public override double GetParameterAtDistance(double dist) => Segments.Parameter(Nodes, Closed, dist);
+        internal override List<(Point3d, double)> Nodes => _vertices.Where(v => !v.IsErased).Select(v => (v.Position, 0.0)).ToList();
 
         public IEnumerator<ObjectId> GetEnumerator() => _vertices.Where(v => !v.IsErased).Select(v => v.ObjectId).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
