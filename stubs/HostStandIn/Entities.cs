@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum AttachmentPoint { TopLeft = 1, MiddleLeft = 4, BaseLeft = 10 }
 
     public enum Poly2dType { SimplePoly }
-    public enum Poly3dType { }
+    public enum Poly3dType { SimplePoly }
     public enum ContentType { MTextContent }
     public enum TextAngleType { HorizontalAngle }
     public enum TextAttachmentDirection { Horizontal }

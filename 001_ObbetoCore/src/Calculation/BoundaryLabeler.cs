@@ -139,6 +139,9 @@ namespace Obbeto.Core.Calculation
                     // This is the sum of the unit vectors along both edges, pointing away from the
                     // vertex, so it halves the corner angle.
                     Vec2 dir = (backward + forward).Normalized();
+                    // Clipper leaves the domain left of every edge, so at a right turn (a concave
+                    // outer vertex or a convex hole vertex) the sum points outside and is reversed.
+                    if (Vec2.Cross(inIn, inOut) < 0) dir = -dir;
                     lastList.Add((cur, dir, true));
                 }
             }

@@ -149,7 +149,7 @@ namespace Obbeto.Civil.CivilIo
                     }
                 }
             }
-            else if (c is Polyline3d || (c is Polyline2d pl2 && !HasCurves(pl2, tr)))
+            else if ((c is Polyline3d pl3 && pl3.PolyType == Poly3dType.SimplePoly) || (c is Polyline2d pl2 && !HasCurves(pl2, tr)))
             {
                 foreach (ObjectId vid in AsEnumerable(c))
                 {
@@ -297,6 +297,9 @@ namespace Obbeto.Civil.CivilIo
             // When the epsilon pushes pk up by one, rest can come out slightly negative, and it is
             // clamped to 0.
             if (rest < 0) rest = 0;
+            // The remainder is rounded as it is shown, so 1199.996 gives ПК12+00,00, not ПК11+100,00.
+            rest = Math.Round(rest, 2, MidpointRounding.AwayFromZero);
+            if (rest >= 100) { pk++; rest -= 100; }
             return "ПК" + pk.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                    "+" + rest.ToString("00.00", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
         }

@@ -590,7 +590,8 @@ namespace Obbeto.Civil.Services
             {
                 var oid = CivilData.Resolve(db, h);
                 if (oid.IsNull) continue;
-                // Erased objects are opened too; handles that no longer resolve are skipped above.
+                // Objects on locked layers are opened too; erased objects and handles that no longer
+                // resolve give a null id and are skipped above.
                 var obj = tr.GetObject(oid, OpenMode.ForRead, false, true);
                 // Only objects carrying this cartogram's tag are erased, even if a handle in the
                 // list now resolves to another object.

@@ -648,6 +648,7 @@ namespace Obbeto.Civil.UI
             // The current id is remembered before the lists are reloaded, so the same cartogram is
             // reselected when it still exists.
             string keep = _current?.Id;
+            bool readFailed = false;
             try
             {
                 foreach (var s in CivilData.ListTinSurfaces(doc.Database)) Surfaces.Add(s);
@@ -656,6 +657,7 @@ namespace Obbeto.Civil.UI
             catch (Exception ex)
             {
                 SetStatus("Не удалось прочитать чертёж: " + ex.Message, true);
+                readFailed = true;
             }
 
             // The selection falls back in order: the same id, the first stored cartogram, then a
@@ -664,8 +666,10 @@ namespace Obbeto.Civil.UI
                       ?? CreateDefault();
             // A fresh default is not yet in the list and is added so the selector can show it.
             if (!Cartograms.Contains(Current)) Cartograms.Add(Current);
-            SetStatus(Surfaces.Count == 0 ? "В чертеже нет TIN-поверхностей" : "Готово",
-                      Surfaces.Count == 0);
+            // A read error stays in the status line.
+            if (!readFailed)
+                SetStatus(Surfaces.Count == 0 ? "В чертеже нет TIN-поверхностей" : "Готово",
+                          Surfaces.Count == 0);
         }
 
         /// <summary>
