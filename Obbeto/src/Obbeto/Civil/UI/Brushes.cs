@@ -36,12 +36,12 @@ public sealed class NumberConverter : IValueConverter
         bool nullable = Nullable.GetUnderlyingType(targetType) != null;
         // Empty text clears a nullable target. For a non-nullable target it returns UnsetValue,
         // which tells the binding the conversion failed.
-        if (s.Length == 0) return nullable ? (object?)null : System.Windows.DependencyProperty.UnsetValue;
+        if (s.Length == 0) return nullable ? null : System.Windows.DependencyProperty.UnsetValue;
         var t = Nullable.GetUnderlyingType(targetType) ?? targetType;
         if (t == typeof(int))
-            return int.TryParse(s, NumberStyles.Integer, Ru, out int i) ? (object)i : System.Windows.DependencyProperty.UnsetValue;
+            return int.TryParse(s, NumberStyles.Integer, Ru, out int i) ? i : System.Windows.DependencyProperty.UnsetValue;
         // Any target type other than int is parsed as double.
-        return double.TryParse(s, NumberStyles.Float, Ru, out double d) ? (object)d : System.Windows.DependencyProperty.UnsetValue;
+        return double.TryParse(s, NumberStyles.Float, Ru, out double d) ? d : System.Windows.DependencyProperty.UnsetValue;
     }
 }
 

@@ -357,7 +357,7 @@ namespace Obbeto.Civil.UI
         /// <summary>Сколько выбрано и сколько из них включено в расчёт.</summary>
         string ContourCount(List<EntityRef> list)
         {
-            string word = Count(list.Count);
+            string word = ContourPhrase(list.Count);
             int on = list.Count(r => r.Enabled);
             // The enabled count is shown only when some contours are disabled. For example, 3
             // contours with 2 enabled give "3 контура, включено 2".
@@ -366,13 +366,13 @@ namespace Obbeto.Civil.UI
 
         /// <summary>Список выбранных контуров строится при каждом обращении: ячейки списка
         /// связаны с объектами и не должны переиспользоваться между перестроениями.</summary>
-        public List<EntityRef> OuterItems => HasCurrent ? Watch(Current.OuterBoundaries) : UntouchedList();
-        public List<EntityRef> HolesItems => HasCurrent ? Watch(Current.Holes) : UntouchedList();
+        public List<EntityRef> OuterItems => HasCurrent ? Watch(Current.OuterBoundaries) : EmptyList();
+        public List<EntityRef> HolesItems => HasCurrent ? Watch(Current.Holes) : EmptyList();
 
         public bool HasOuterItems => HasCurrent && Current.OuterBoundaries.Count > 0;
         public bool HasHolesItems => HasCurrent && Current.Holes.Count > 0;
 
-        static List<EntityRef> UntouchedList() => new List<EntityRef>();
+        static List<EntityRef> EmptyList() => new List<EntityRef>();
 
         /// <summary>
         /// Unsubscribing first keeps repeated reads of OuterItems or HolesItems from stacking
@@ -428,7 +428,7 @@ namespace Obbeto.Civil.UI
         /// Russian plural agreement. For example, 1, 21 and 101 give "контур"; 2–4, 22 and 34 give
         /// "контура"; 5, 11–14, 25 and 111 give "контуров". Zero gives "Не выбраны".
         /// </summary>
-        static string Count(int n)
+        static string ContourPhrase(int n)
         {
             if (n == 0) return "Не выбраны";
             int m = n % 10, mm = n % 100;
@@ -454,7 +454,7 @@ namespace Obbeto.Civil.UI
             {
                 // If reading linetypes fails, the list holds just the current linetype, or
                 // "DASHED" when there is none.
-                found = new List<Choice> { new Choice(Current?.ZeroLinetype ?? "DASHED", Current?.ZeroLinetype ?? "DASHED") };
+                found = new List<Choice> { new Choice(Current?.ZeroLinetype ?? DrawContext.ZeroLinetype, Current?.ZeroLinetype ?? DrawContext.ZeroLinetype) };
             }
             // The choices are replaced only when the count or the ordinal order of values differs,
             // so an unchanged list keeps its bound items. The count check runs first, which keeps
@@ -900,7 +900,7 @@ namespace Obbeto.Civil.UI
                 if (psr.Status != PromptStatus.OK) throw new OperationCanceledException();
 
                 var target = holes ? s.Holes : s.OuterBoundaries;
-                int added = 0, openClosed = 0;
+                int added = 0, skippedOpen = 0;
                 using (var otr = doc.Database.TransactionManager.StartOpenCloseTransaction())
                 {
                     foreach (var id in psr.Value.GetObjectIds())
@@ -910,16 +910,16 @@ namespace Obbeto.Civil.UI
                         // ends are within 1e-6 of each other. Only curves with ends farther apart
                         // are skipped and counted as open.
                         if (!cur.Closed && cur.StartPoint.DistanceTo(cur.EndPoint) > 1e-6)
-                        { openClosed++; continue; }
+                        { skippedOpen++; continue; }
                         var r = CivilData.MakeRef(otr, id);
                         // Picking a contour that is already in the list re-enables it and does not
                         // count toward "added". As a result, re-picking only known contours does
                         // not switch the boundary mode.
-                        var ex = target.FirstOrDefault(x => x.Equals(r));
-                        if (ex != null)
+                        var existing = target.FirstOrDefault(x => x.Equals(r));
+                        if (existing != null)
                         {
                             // Контур был отключён — выбор снова включает его.
-                            ex.Enabled = true;
+                            existing.Enabled = true;
                         }
                         else { target.Add(r); added++; }
                     }
@@ -930,8 +930,8 @@ namespace Obbeto.Civil.UI
                 if (!holes && added > 0) s.Boundary = BoundaryMode.Polylines;
                 RaiseContours();
                 SetStatus($"Добавлено контуров: {added}" +
-                          (openClosed > 0 ? $", пропущено незамкнутых: {openClosed}" : ""),
-                          openClosed > 0);
+                          (skippedOpen > 0 ? $", пропущено незамкнутых: {skippedOpen}" : ""),
+                          skippedOpen > 0);
             });
         }
 
@@ -1040,20 +1040,20 @@ namespace Obbeto.Civil.UI
             var s = Current;
             Run("Построение сетки квадратов...", doc =>
             {
-                var out_ = Services.CartogramService.BuildGridOnly(doc, s, true);
+                var summary = Services.CartogramService.BuildGridOnly(doc, s, true);
                 if (!Cartograms.Contains(s)) Cartograms.Add(s);
                 RefreshAll();
-                string msg = $"Сетка построена: квадратов {out_.Pieces}";
+                string msg = $"Сетка построена: квадратов {summary.Pieces}";
                 // When auto-merge is on and small pieces were found, the merge message replaces
                 // the grid message, and the view is refreshed a second time.
-                if (s.AutoMergeSmall && out_.Small > 0)
+                if (s.AutoMergeSmall && summary.Small > 0)
                 {
                     msg = Services.MergeService.MergeSmall(doc, s);
                     RefreshAll();
                 }
-                SetStatus(out_.Warnings.Count > 0
-                    ? msg + $" · предупреждений: {out_.Warnings.Count}"
-                    : msg, out_.Warnings.Count > 0);
+                SetStatus(summary.Warnings.Count > 0
+                    ? msg + $" · предупреждений: {summary.Warnings.Count}"
+                    : msg, summary.Warnings.Count > 0);
             });
         }
 

@@ -36,9 +36,9 @@ namespace Obbeto.Civil.UI
             _vm.Reload();
         }
 
-        // Size the first window so the wizard fits on screen without scrolling
+        // Size the first window so the palette fits on screen without scrolling
         // (floating) or uses a proper tall strip (docked left/right). A narrow
-        // default width hides the keep/drop controls off the right edge.
+        // default width hides the buttons docked at the right edge.
         private static void EnsureSize()
         {
             try

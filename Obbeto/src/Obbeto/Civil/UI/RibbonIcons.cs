@@ -99,19 +99,19 @@ namespace Obbeto.Civil.UI
         {
             // A small cross mark (two strokes) with label bars beside it.
             DrawingGroup g = new DrawingGroup();
-            Pen text = new Pen(Frame, s * 0.08)
+            Pen markPen = new Pen(Frame, s * 0.08)
             {
                 StartLineCap = PenLineCap.Round,
                 EndLineCap = PenLineCap.Round
             };
-            text.Freeze();
-            g.Children.Add(new GeometryDrawing(null, text,
+            markPen.Freeze();
+            g.Children.Add(new GeometryDrawing(null, markPen,
                 new LineGeometry(new Point(s * 0.1, s * 0.62), new Point(s * 0.34, s * 0.62))));
-            g.Children.Add(new GeometryDrawing(null, text,
+            g.Children.Add(new GeometryDrawing(null, markPen,
                 new LineGeometry(new Point(s * 0.22, s * 0.5), new Point(s * 0.22, s * 0.74))));
 
-            Geometry textLabel = new RectangleGeometry(new Rect(s * 0.06, s * 0.14, s * 0.26, s * 0.12), s * 0.03, s * 0.03);
-            g.Children.Add(new GeometryDrawing(Fill, null, textLabel));
+            Geometry fillLabel = new RectangleGeometry(new Rect(s * 0.06, s * 0.14, s * 0.26, s * 0.12), s * 0.03, s * 0.03);
+            g.Children.Add(new GeometryDrawing(Fill, null, fillLabel));
             Geometry cutLabel = new RectangleGeometry(new Rect(s * 0.38, s * 0.14, s * 0.3, s * 0.12), s * 0.03, s * 0.03);
             g.Children.Add(new GeometryDrawing(Cut, null, cutLabel));
             Geometry frameLabel = new RectangleGeometry(new Rect(s * 0.38, s * 0.34, s * 0.3, s * 0.1), s * 0.03, s * 0.03);

@@ -169,7 +169,7 @@ namespace PrilaRel.Shared.Licensing
             // The machine id is checked before the network call, so an unusable id fails locally
             // with a support message.
             var machine = RequireMachine();
-            var resp = await _transport.PostAsync("api/v1/trial",
+            var resp = await _transport.PostAsync(LicenseApi.TrialPath,
                 new TrialRequest { Product = _product, Machine = machine, ClientVersion = _clientVersion })
                 .ConfigureAwait(false);
             // The server's licence goes through the same Import path as a loaded file, so it is
@@ -185,7 +185,7 @@ namespace PrilaRel.Shared.Licensing
             var normalized = LicenseKey.Normalize(key)
                 ?? throw new LicenseException("Ключ введён с ошибкой. Формат: XXXXX-XXXXX-XXXXX-XXXXX-XXXXX.");
             var machine = RequireMachine();
-            var resp = await _transport.PostAsync("api/v1/activate",
+            var resp = await _transport.PostAsync(LicenseApi.ActivatePath,
                 new ActivationRequest { Product = _product, Key = normalized, Machine = machine, ClientVersion = _clientVersion })
                 .ConfigureAwait(false);
             return Accept(resp);
