@@ -122,7 +122,7 @@ namespace Obbeto.Civil.Drawing
             {
                 // Clipping can leave single-point fragments, which are not valid polylines.
                 if (p.Count < 2) continue;
-                _c.Poly(Clip.ToList(p), false, "КГ_Сетка", "grid");
+                _c.Poly(Clip.ToList(p), false, Layers.Grid, "grid");
             }
         }
 
@@ -136,7 +136,7 @@ namespace Obbeto.Civil.Drawing
                 foreach (PathD region in Pieces[key].Region)
                 {
                     if (region.Count < 3) continue;
-                    _c.Poly(Clip.ToList(region), true, "КГ_Мелкие_квадраты", "small");
+                    _c.Poly(Clip.ToList(region), true, Layers.SmallPieces, "small");
                 }
         }
 
@@ -144,7 +144,7 @@ namespace Obbeto.Civil.Drawing
         {
             foreach (PathD path in _domain)
             {
-                Polyline pl = _c.Poly(Clip.ToList(path), true, "КГ_Граница", "boundary");
+                Polyline pl = _c.Poly(Clip.ToList(path), true, Layers.Boundary, "boundary");
                 pl.ConstantWidth = 0;
             }
         }
@@ -163,7 +163,7 @@ namespace Obbeto.Civil.Drawing
 
             foreach (List<Vec2> line in _r.ZeroLines)
             {
-                Polyline pl = _c.Poly(line, false, "КГ_Линия_нулевых_работ", "zero");
+                Polyline pl = _c.Poly(line, false, Layers.ZeroLine, "zero");
                 // Linetype, colour and weight are set on the entity itself.
                 pl.LinetypeId = _c.ZeroLinetypeId;
                 pl.Color = color;
@@ -186,8 +186,8 @@ namespace Obbeto.Civil.Drawing
                 if (cr.CutRegion != null) cut.AddRange(cr.CutRegion);
             }
 
-            if (_s.DrawFillHatch) AddHatch(Clip.Union(fill, FillRule.NonZero), "КГ_Насыпь", "hatch_fill", _s.FillHatch);
-            if (_s.DrawCutHatch) AddHatch(Clip.Union(cut, FillRule.NonZero), "КГ_Выемка", "hatch_cut", _s.CutHatch);
+            if (_s.DrawFillHatch) AddHatch(Clip.Union(fill, FillRule.NonZero), Layers.FillHatch, "hatch_fill", _s.FillHatch);
+            if (_s.DrawCutHatch) AddHatch(Clip.Union(cut, FillRule.NonZero), Layers.CutHatch, "hatch_cut", _s.CutHatch);
         }
 
         // One hatch per region. <paramref name="scaleFactor"/> multiplies the pattern spacing
@@ -345,8 +345,7 @@ namespace Obbeto.Civil.Drawing
                 // _c.P before the lookup.
                 if (LabelEdits.Contains(HiddenLabels, new Point2d(at.X, at.Y))) return;
             }
-            double rot = Frame(col).angle;
-            Label(_c, p, rot, black, red, work, role);
+            Label(_c, p, Frame(col).angle, black, red, work, role);
         }
 
         /// <summary>
@@ -363,7 +362,7 @@ namespace Obbeto.Civil.Drawing
                 red.HasValue ? fmt.Format(red.Value, false) : null,
                 black.HasValue ? fmt.Format(black.Value, false) : null,
                 s.LabelHeightMm * s.MmToUnits, rot,
-                s.WorkLabelColor, s.RedLabelColor, s.BlackLabelColor, "КГ_Отметки", role);
+                s.WorkLabelColor, s.RedLabelColor, s.BlackLabelColor, Layers.Labels, role);
         }
 
         // --- volume values ------------------------------------------------
@@ -379,13 +378,13 @@ namespace Obbeto.Civil.Drawing
             // ToDictionary throws if two results share a CellIndex.
             var byCell = _r.Cells.ToDictionary(c => c.CellIndex);
             var done = new HashSet<int>();
-            foreach (CellResult pair in _r.Cells)
+            foreach (CellResult cellResult in _r.Cells)
             {
-                if (done.Contains(pair.CellIndex)) continue;
+                if (done.Contains(cellResult.CellIndex)) continue;
 
                 // Group members without a result are dropped, and every member is marked done, so
                 // a group is labelled only once.
-                IReadOnlyCollection<int> cells = Groups == null ? new[] { pair.CellIndex } : Groups.Members(pair.CellIndex);
+                IReadOnlyCollection<int> cells = Groups == null ? new[] { cellResult.CellIndex } : Groups.Members(cellResult.CellIndex);
                 var members = cells.Where(byCell.ContainsKey).Select(i => byCell[i]).ToList();
                 foreach (CellResult m in members) done.Add(m.CellIndex);
 
@@ -438,8 +437,8 @@ namespace Obbeto.Civil.Drawing
         {
             // The value is formatted without its own sign; "+" or "-" is added from the fill flag.
             string t = (fill ? "+" : "-") + _vol.Format(value, false);
-            _c.VolumeLabel(p, t, _hVol, rot, fill ? (Obbeto.Civil.Model.IColorSetting)_s.FillHatch : _s.CutHatch,
-                "КГ_Объемы", fill ? RoleFill : RoleCut);
+            _c.VolumeLabel(p, t, _hVol, rot, fill ? _s.FillHatch : _s.CutHatch,
+                Layers.Volumes, fill ? RoleFill : RoleCut);
         }
 
         /// <summary>
@@ -680,7 +679,7 @@ namespace Obbeto.Civil.Drawing
             cell(r0 + 1, n + 3, volText(_r.TotalCut, false));
 
             SetMargins(t, th * 0.12);
-            _c.Add(t, "КГ_Таблица", "table");
+            _c.Add(t, Layers.Table, "table");
             // Layout is generated before t.Height is read for placing the notes.
             t.GenerateLayout();
 
@@ -711,8 +710,8 @@ namespace Obbeto.Civil.Drawing
                     if (PolygonOps.SignedArea(icon) < 0) icon.Reverse();
 
                     var region = new PathsD { Clip.ToPath(icon) };
-                    AddHatch(region, isFill ? "КГ_Насыпь" : "КГ_Выемка", "legend", isFill ? _s.FillHatch : _s.CutHatch, 0.4);
-                    _c.Poly(icon, true, "КГ_Таблица", "legend");
+                    AddHatch(region, isFill ? Layers.FillHatch : Layers.CutHatch, "legend", isFill ? _s.FillHatch : _s.CutHatch, 0.4);
+                    _c.Poly(icon, true, Layers.Table, "legend");
                 }
             }
 
@@ -730,7 +729,7 @@ namespace Obbeto.Civil.Drawing
                 notes.Add("Рабочие отметки — от поверхности после срезки плодородного слоя толщиной " + _elev.Format(_s.TopsoilThickness, false) + " м.");
 
             for (int i = 0; i < notes.Count; i++)
-                _c.Text(at(left, bottom - th * (1.8 + i * 1.6)), notes[i], th * 0.85, rot, AttachmentPoint.MiddleLeft, "КГ_Таблица", "note");
+                _c.Text(at(left, bottom - th * (1.8 + i * 1.6)), notes[i], th * 0.85, rot, AttachmentPoint.MiddleLeft, Layers.Table, "note");
         }
     }
 }

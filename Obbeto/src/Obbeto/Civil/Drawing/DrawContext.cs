@@ -239,7 +239,7 @@ internal sealed class DrawContext
         var n = dir.PerpLeft;
         // The top-left of the text starts cx to the left of the node and 4/3 of the text height
         // above it.
-        var base1 = node - dir * cx + n * (height * 4.0 / 3);
+        var textLoc = node - dir * cx + n * (height * 4.0 / 3);
 
         var ml = new MLeader();
         ml.SetDatabaseDefaults(Db);
@@ -266,7 +266,7 @@ internal sealed class DrawContext
         mt.TextHeight = height;
         mt.Rotation = 0;
         mt.Attachment = AttachmentPoint.TopLeft;
-        mt.Location = P(base1);
+        mt.Location = P(textLoc);
         mt.Contents = content;
         mt.Color = c;
         // Uses the wider of the two rows.
@@ -278,7 +278,7 @@ internal sealed class DrawContext
         ml.SetDogleg(ml.GetLeaderIndex(li), new Vector3d(dir.X, dir.Y, 0));
         Add(ml, layer, role);
 
-        ml.TextLocation = P(base1);
+        ml.TextLocation = P(textLoc);
         DrawingStore.TagLabel(ml, S.Id, role, anchor, ml.TextLocation, Vector3d.XAxis);
         if (Math.Abs(rotation) > 1e-9)
             ml.TransformBy(Matrix3d.Rotation(rotation, Vector3d.ZAxis, anchor));
@@ -343,8 +343,7 @@ internal sealed class DrawContext
                 LineWeight = lw,
                 IsPlottable = key != Layers.SmallPieces,
             };
-            var id = lt.Add(rec);
-            _layers[key] = id;
+            _layers[key] = lt.Add(rec);
             Tr.AddNewlyCreatedDBObject(rec, true);
         }
     }
@@ -406,7 +405,6 @@ internal sealed class DrawContext
             return;
         }
         var ltt = (LinetypeTable)Tr.GetObject(Db.LinetypeTableId, OpenMode.ForRead);
-        string error = null;
         bool Load(string n)
         {
             if (ltt.Has(n)) return true;
@@ -417,7 +415,7 @@ internal sealed class DrawContext
                 // Tries acadiso.lin, then acad.lin, with Db as the working database.
                 foreach (var file in new[] { "acadiso.lin", "acad.lin" })
                     try { Db.LoadLineTypeFile(n, file); if (ltt.Has(n)) return true; }
-                    catch (Exception ex) { error = ex.Message; }
+                    catch (Exception) { }
             }
             finally { HostApplicationServices.WorkingDatabase = wdb; }
             return ltt.Has(n);

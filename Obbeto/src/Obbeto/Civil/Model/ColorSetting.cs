@@ -13,10 +13,10 @@ namespace Obbeto.Civil.Model
 
         // 1 — красный, 2 — жёлтый, 3 — зелёный,
         // 4 — голубой, 5 — синий, 6 — пурпурный, 7 — чёрный/белый.
-        public short ColorIndex { get => _colorIndex; set { if (Set(ref _colorIndex, value)) Raise(); } }
-        public byte R { get => _r; set { if (Set(ref _r, value)) Raise(); } }
-        public byte G { get => _g; set { if (Set(ref _g, value)) Raise(); } }
-        public byte B { get => _b; set { if (Set(ref _b, value)) Raise(); } }
+        public short ColorIndex { get => _colorIndex; set { if (Set(ref _colorIndex, value)) RaiseColor(); } }
+        public byte R { get => _r; set { if (Set(ref _r, value)) RaiseColor(); } }
+        public byte G { get => _g; set { if (Set(ref _g, value)) RaiseColor(); } }
+        public byte B { get => _b; set { if (Set(ref _b, value)) RaiseColor(); } }
 
         /// <summary>
         /// Derived from R, G and B, so it is not stored in XML. For example, 255,0,0 gives
@@ -40,10 +40,10 @@ namespace Obbeto.Civil.Model
             OnPropertyChanged(nameof(R));
             OnPropertyChanged(nameof(G));
             OnPropertyChanged(nameof(B));
-            Raise();
+            RaiseColor();
         }
 
-        private void Raise() { OnPropertyChanged(nameof(Hex)); OnPropertyChanged(nameof(ColorName)); }
+        private void RaiseColor() { OnPropertyChanged(nameof(Hex)); OnPropertyChanged(nameof(ColorName)); }
 
         public static ColorSetting Create(short aci, byte r, byte g, byte b)
         {

@@ -33,9 +33,9 @@ namespace Obbeto.Civil.Storage
             var list = new List<CartogramSettings>();
             using (var oct = db.TransactionManager.StartOpenCloseTransaction())
             {
-                var kart = GetDict(db, oct, false);
-                if (kart == null) return list;
-                foreach (var e in kart)
+                var dict = GetDict(db, oct, false);
+                if (dict == null) return list;
+                foreach (var e in dict)
                 {
                     // Companion X-record entries ("<id>_ENT"/"_LBL"/"_GRD") share the dict.
                     if (e.Key.EndsWith(EntSuffix, StringComparison.Ordinal) ||

@@ -1,15 +1,14 @@
 namespace Obbeto.Civil.Storage
 {
-    // Tracks whether the grid is built and which layer group it was built from,
-    // so Add/Remove/Refresh always rebuild the grid in that group (independent
-    // of which group is currently being edited).
+    // Tracks whether the grid is shown, the signature of the grid it was built on
+    // and the merged cell groups, which are dropped once the signature changes.
     public sealed class GridState
     {
         public bool GridBuilt { get; set; }
         /// <summary>
         /// Both strings stay null until assigned, and GridBuilt starts false.
         /// </summary>
-        public string Signature { get; set; }   // arrow group being shown
-        public string Groups { get; set; }      // selected group list (pipe-separated)
+        public string Signature { get; set; }   // step, base point and direction of the grid
+        public string Groups { get; set; }      // merged cell groups (pipe-separated)
     }
 }

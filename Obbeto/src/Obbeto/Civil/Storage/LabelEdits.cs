@@ -14,8 +14,8 @@ namespace Obbeto.Civil.Storage
     public sealed class LabelEdits
     {
         // Grid label points are exact (they come from the intersections the
-        // grid is built on), so matching only needs to absorb coordinate
-        // string round-tripping.
+        // grid is built on), so matching only needs to absorb floating-point
+        // rounding.
         public const double Tolerance = 0.01;
 
         /// <summary>Points that had no generated label.</summary>

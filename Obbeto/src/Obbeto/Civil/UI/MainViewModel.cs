@@ -344,8 +344,8 @@ namespace Obbeto.Civil.UI
         public string Version => "v" + typeof(MainViewModel).Assembly.GetName().Version.ToString(3);
 
         public string LayerExample => HasCurrent
-            ? "Например: " + Layers.Actual("КГ_Сетка", Current.LayerPrefix) + ", " +
-              Layers.Actual("КГ_Объемы", Current.LayerPrefix) +
+            ? "Например: " + Layers.Actual(Layers.Grid, Current.LayerPrefix) + ", " +
+              Layers.Actual(Layers.Volumes, Current.LayerPrefix) +
               ". Прежние слои останутся в чертеже — их можно удалить командой ОЧИСТИТЬ."
             : "";
 
