@@ -80,41 +80,41 @@ namespace Obbeto.Core.Calculation
 
             NodeResult[] nodes = result.Nodes;
             // Nodes of full cells count as in the domain without a point-in-polygon test.
-            var infill = new bool[nodes.Length];
+            var inFullCell = new bool[nodes.Length];
             foreach (CellResult c in result.Cells)
             {
                 if (!c.IsFull) continue;
-                foreach (int n in grid.Cells[c.CellIndex].Nodes) infill[n] = true;
+                foreach (int n in grid.Cells[c.CellIndex].Nodes) inFullCell[n] = true;
             }
             // узел в области: входит в полную ячейку или лежит внутри контура
             for (int i = 0; i < nodes.Length; i++)
-                nodes[i].InDomain = nodes[i].Used && (infill[i] || InDomain(domain, grid.Nodes[i].Point));
+                nodes[i].InDomain = nodes[i].Used && (inFullCell[i] || InDomain(domain, grid.Nodes[i].Point));
             if (!opt.BoundaryLabels) return;
 
             // The spacing is clamped to at least 0.001 m, so a zero or negative option never gives
             // a zero hash cell size.
-            var spacing = new SpatialSet(Math.Max(0.001, opt.BoundaryLabelSpacing));
+            var occupied = new SpatialSet(Math.Max(0.001, opt.BoundaryLabelSpacing));
             // Labelled nodes go in first, so boundary labels keep the set spacing from them too.
             for (int i = 0; i < nodes.Length; i++)
                 if (nodes[i].InDomain && (nodes[i].Black.HasValue || nodes[i].Red.HasValue))
-                    spacing.Add(grid.Nodes[i].Point);
+                    occupied.Add(grid.Nodes[i].Point);
 
             // собираем все кандидаты (концы линий сетки + вершины), потом сортируем и вытесняем по расстоянию
-            var lastList = new List<(Vec2 P, Vec2 Sd, bool Last)>();
+            var candidates = new List<(Vec2 P, Vec2 Dir, bool IsVertex)>();
 
             // концы линий сетки, обрезанных по области, лежат на границе; направление — вдоль линии внутрь
-            foreach (PathD loop in Clip.ClipOpen(GridLines(grid), domain))
+            foreach (PathD piece in Clip.ClipOpen(GridLines(grid), domain))
             {
                 // A clipped piece with fewer than two points has no direction along the line, so
                 // it is skipped.
-                if (loop.Count < 2) continue;
-                var a = new Vec2(loop[0].x, loop[0].y);
-                var b = new Vec2(loop[1].x, loop[1].y);
-                var d = new Vec2(loop[loop.Count - 2].x, loop[loop.Count - 2].y);
+                if (piece.Count < 2) continue;
+                var a = new Vec2(piece[0].x, piece[0].y);
+                var b = new Vec2(piece[1].x, piece[1].y);
+                var d = new Vec2(piece[piece.Count - 2].x, piece[piece.Count - 2].y);
                 // Each end takes the direction toward its neighbouring point on the piece, which
                 // runs along the clipped line into the domain.
-                lastList.Add((a, (b - a).Normalized(), false));
-                lastList.Add((new Vec2(loop[loop.Count - 1].x, loop[loop.Count - 1].y), (d - new Vec2(loop[loop.Count - 1].x, loop[loop.Count - 1].y)).Normalized(), false));
+                candidates.Add((a, (b - a).Normalized(), false));
+                candidates.Add((new Vec2(piece[piece.Count - 1].x, piece[piece.Count - 1].y), (d - new Vec2(piece[piece.Count - 1].x, piece[piece.Count - 1].y)).Normalized(), false));
             }
 
             // вершины контура с поворотом не меньше порога; направление — биссектриса угла при вершине
@@ -128,12 +128,12 @@ namespace Obbeto.Core.Calculation
                     var prev = new Vec2(loop[(i + n - 1) % n].x, loop[(i + n - 1) % n].y);
                     var cur = new Vec2(loop[i].x, loop[i].y);
                     var next = new Vec2(loop[(i + 1) % n].x, loop[(i + 1) % n].y);
-                    Vec2 inIn = (cur - prev).Normalized();
-                    Vec2 inOut = (next - cur).Normalized();
+                    Vec2 dirIn = (cur - prev).Normalized();
+                    Vec2 dirOut = (next - cur).Normalized();
                     // The dot product of the two unit edge directions is the cosine of the turn.
                     // With the default 10°, turns under about cos 0.985 pass and smaller turns are
                     // skipped.
-                    if (Vec2.Dot(inIn, inOut) > angleCos) continue; // поворот меньше порога
+                    if (Vec2.Dot(dirIn, dirOut) > angleCos) continue; // поворот меньше порога
                     Vec2 backward = (prev - cur).Normalized();
                     Vec2 forward = (next - cur).Normalized();
                     // This is the sum of the unit vectors along both edges, pointing away from the
@@ -141,17 +141,17 @@ namespace Obbeto.Core.Calculation
                     Vec2 dir = (backward + forward).Normalized();
                     // Clipper leaves the domain left of every edge, so at a right turn (a concave
                     // outer vertex or a convex hole vertex) the sum points outside and is reversed.
-                    if (Vec2.Cross(inIn, inOut) < 0) dir = -dir;
-                    lastList.Add((cur, dir, true));
+                    if (Vec2.Cross(dirIn, dirOut) < 0) dir = -dir;
+                    candidates.Add((cur, dir, true));
                 }
             }
             // False sorts before true, so grid-line ends claim spacing before vertices. List.Sort
             // is unstable, so order within each group is not kept.
-            lastList.Sort((x, y) => x.Last.CompareTo(y.Last));
+            candidates.Sort((x, y) => x.IsVertex.CompareTo(y.IsVertex));
 
-            foreach (var (pt, dir, isLast) in lastList)
+            foreach (var (pt, dir, isVertex) in candidates)
             {
-                if (IsGridNode(grid, pt) || spacing.HasNear(pt)) continue;
+                if (IsGridNode(grid, pt) || occupied.HasNear(pt)) continue;
                 Evaluate(input.Existing, input.Proposed, pt, dir, out double? black, out double? red);
                 if (black == null && red == null) continue; // точку не покрывает ни одна поверхность
                 result.BoundaryPoints.Add(new BoundaryPoint
@@ -161,10 +161,10 @@ namespace Obbeto.Core.Calculation
                     Black = black,
                     Red = red,
                     Work = black == null || red == null ? (double?)null : red.Value - black.Value + shift,
-                    IsVertex = isLast,
+                    IsVertex = isVertex,
                 });
-                // The accepted point blocks later candidates within the spacing.
-                spacing.Add(pt);
+                // The accepted point blocks later candidates within the occupied.
+                occupied.Add(pt);
             }
         }
 

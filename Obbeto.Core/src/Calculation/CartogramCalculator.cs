@@ -164,42 +164,42 @@ namespace Obbeto.Core.Calculation
             Vec2[] q = cell.Corners;
 
             // Быстрый отсев ячеек вне области по габариту.
-            PathsD box = Clip.RectClip(PolygonOps.Bounds(q), domain);
+            PathsD localDomain = Clip.RectClip(PolygonOps.Bounds(q), domain);
             // The domain clipped to the cell's bounding box. Empty means the cell lies wholly
             // outside and yields no result.
-            if (box.Count == 0) return null;
+            if (localDomain.Count == 0) return null;
 
             // Фактическая часть ячейки внутри области расчёта.
             var quad = new PathsD { Clip.ToPath(q) };
-            PathsD ip = Clip.Intersect(quad, box);
-            double area = Clip.Area(ip);
+            PathsD inside = Clip.Intersect(quad, localDomain);
+            double area = Clip.Area(inside);
             // Pieces of 1e-8 area or less are treated as no overlap.
             if (area <= 1e-8) return null;
             double cellArea = PolygonOps.SignedArea(q);
             // Relative tolerance 1e-7 against the signed cell area. At least 1.0 is used so tiny
             // cells compare against an absolute bound.
             bool full = Math.Abs(area - cellArea) <= 1e-7 * Math.Max(1.0, cellArea);
-            var pieces = Clip.ToLists(ip);
+            var pieces = Clip.ToLists(inside);
 
-            var t = new[] { 0.0, 0.0, 0.0, 0.0 };
-            bool hasTopo = true, hasEstimated = true;
+            var cornerWork = new[] { 0.0, 0.0, 0.0, 0.0 };
+            bool hasTopo = true, hasMarks = true;
             for (int i = 0; i < 4; i++)
             {
                 int n = cell.Nodes[i];
                 double? w = nodes[n].Work;
                 if (!w.HasValue) { hasTopo = false; w = estimated?[n]; }
-                // This break can leave t partly filled. It is read only when hasEstimated is true.
-                if (!w.HasValue) { hasEstimated = false; break; }
-                t[i] = w.Value;
+                // This break can leave cornerWork partly filled. It is read only when hasMarks is true.
+                if (!w.HasValue) { hasMarks = false; break; }
+                cornerWork[i] = w.Value;
             }
 
             var cr = new CellResult { CellIndex = cell.Index, Col = cell.Col, Row = cell.Row,
-                Area = area, IsFull = full, Domain = ip };
+                Area = area, IsFull = full, Domain = inside };
 
             // Полигональная модель для обрезанных ячеек: триангуляция контура ячейки
             // с отметками в его вершинах. Если построить не удалось -- модель по четырём углам.
             ModelTri[] model = null;
-            var marks = t;
+            var marks = cornerWork;
             bool polyModel = false;
             if (!full && opt.PolygonEdgeModel && (opt.Method == VolumeMethod.Squares || opt.ComputeControl))
             {
@@ -207,24 +207,24 @@ namespace Obbeto.Core.Calculation
                 polyModel = model != null;
                 // A successful polygon model takes its marks from the surfaces at the contour
                 // vertices, so the cell counts as having marks even if some corner lacked them.
-                if (polyModel) hasEstimated = true; else marks = t;
+                if (polyModel) hasMarks = true; else marks = cornerWork;
             }
-            if (model == null && hasEstimated)
-                model = BuildModel(q, t);
+            if (model == null && hasMarks)
+                model = BuildModel(q, cornerWork);
 
             // This is counted only when the four-corner model actually used an estimated corner
             // mark.
-            if (opt.Method == VolumeMethod.Squares && hasEstimated && !hasTopo && !polyModel)
+            if (opt.Method == VolumeMethod.Squares && hasMarks && !hasTopo && !polyModel)
                 estimatedCorners = true;
 
             // The exact pass also runs as the fallback when no corner marks could be obtained, so
             // every cell gets some volume.
-            bool needExact = opt.Method == VolumeMethod.Exact || opt.ComputeControl || !hasEstimated;
-            bool needIntegral = hasEstimated && (opt.Method == VolumeMethod.Squares || opt.ComputeControl);
+            bool needExact = opt.Method == VolumeMethod.Exact || opt.ComputeControl || !hasMarks;
+            bool needIntegral = hasMarks && (opt.Method == VolumeMethod.Squares || opt.ComputeControl);
 
             // Интегрированные величины по модели. F > 0 -- насыпь.
             double sFill = 0, sCut = 0, aFill = 0, aCut = 0;
-            if (hasEstimated)
+            if (hasMarks)
             {
                 if (needIntegral && polyModel)
                 {
@@ -240,19 +240,19 @@ namespace Obbeto.Core.Calculation
                                 ref sFill, ref sCut, ref aFill, ref aCut);
                     // Классическая формула -- только для полной ячейки с подлинными отметками углов.
                     if (full && hasTopo && opt.Transition == TransitionFormula.Classic)
-                        ClassicFormula(cellArea, t, out sFill, out sCut);
+                        ClassicFormula(cellArea, cornerWork, out sFill, out sCut);
                 }
             }
 
             // Geometry comes from the exact pass for the Exact method and for fallback cells.
             // Otherwise zero lines and regions come from the model.
-            bool needGeometry = opt.Method == VolumeMethod.Exact || !hasEstimated;
+            bool needGeometry = opt.Method == VolumeMethod.Exact || !hasMarks;
 
             // Отрезки линии нуля по модели -- когда геометрия точного метода не строится.
             if (!needGeometry)
             {
                 zeroSegs = new List<(Vec2, Vec2)>();
-                // Here needGeometry is false, which implies hasEstimated, so model is never null
+                // Here needGeometry is false, which implies hasMarks, so model is never null
                 // in this loop.
                 foreach (var mt in model)
                 {
@@ -262,7 +262,7 @@ namespace Obbeto.Core.Calculation
             }
 
             // Точный расчёт по пересечению треугольников поверхностей.
-            double ctrlFill = 0, ctrlCut = 0, cArF = 0, cArC = 0;
+            double exactFill = 0, exactCut = 0, exactFillArea = 0, exactCutArea = 0;
             PathsD fillPart = null, cutPart = null;
             if (needGeometry)
             {
@@ -272,25 +272,25 @@ namespace Obbeto.Core.Calculation
             }
             if (needExact)
                 Exact(pieces, input.Existing, input.Proposed, shift,
-                    out ctrlFill, out ctrlCut, out cArF, out cArC, fillPart, cutPart, needGeometry ? zeroSegs : null);
+                    out exactFill, out exactCut, out exactFillArea, out exactCutArea, fillPart, cutPart, needGeometry ? zeroSegs : null);
 
-            if (opt.Method == VolumeMethod.Squares && hasEstimated)
+            if (opt.Method == VolumeMethod.Squares && hasMarks)
             {
                 Set(cr, sFill, sCut, aFill, aCut, VolumeMethod.Squares);
-                if (opt.ComputeControl) { cr.ControlFill = ctrlFill; cr.ControlCut = ctrlCut; }
+                if (opt.ComputeControl) { cr.ControlFill = exactFill; cr.ControlCut = exactCut; }
             }
             else if (opt.Method == VolumeMethod.Squares)
             {
                 fallback = true;
-                Set(cr, ctrlFill, ctrlCut, cArF, cArC, VolumeMethod.Exact);
-                if (opt.ComputeControl) { cr.ControlFill = ctrlFill; cr.ControlCut = ctrlCut; }
+                Set(cr, exactFill, exactCut, exactFillArea, exactCutArea, VolumeMethod.Exact);
+                if (opt.ComputeControl) { cr.ControlFill = exactFill; cr.ControlCut = exactCut; }
             }
             else
             {
-                Set(cr, ctrlFill, ctrlCut, cArF, cArC, VolumeMethod.Exact);
+                Set(cr, exactFill, exactCut, exactFillArea, exactCutArea, VolumeMethod.Exact);
                 // For the Exact method, the control values are the model volumes when marks exist,
                 // so the two methods cross-check each other.
-                if (opt.ComputeControl) { cr.ControlFill = hasEstimated ? sFill : ctrlFill; cr.ControlCut = hasEstimated ? sCut : ctrlCut; }
+                if (opt.ComputeControl) { cr.ControlFill = hasMarks ? sFill : exactFill; cr.ControlCut = hasMarks ? sCut : exactCut; }
             }
 
             // Области насыпи и выемки: по знаку модели либо по геометрии точного метода.
@@ -300,18 +300,18 @@ namespace Obbeto.Core.Calculation
                 bool allNeg = marks.All(v => v <= 0);
                 // All marks zero: the cell has neither fill nor cut region.
                 if (allPos && allNeg) { cr.FillRegion = new PathsD(); cr.CutRegion = new PathsD(); }
-                else if (allPos) { cr.FillRegion = ip; cr.CutRegion = new PathsD(); }
-                else if (allNeg) { cr.FillRegion = new PathsD(); cr.CutRegion = ip; }
+                else if (allPos) { cr.FillRegion = inside; cr.CutRegion = new PathsD(); }
+                else if (allNeg) { cr.FillRegion = new PathsD(); cr.CutRegion = inside; }
                 else
                 {
-                    cr.FillRegion = Clip.Intersect(RegionFromModel(model, true), ip);
-                    cr.CutRegion = Clip.Intersect(RegionFromModel(model, false), ip);
+                    cr.FillRegion = Clip.Intersect(RegionFromModel(model, true), inside);
+                    cr.CutRegion = Clip.Intersect(RegionFromModel(model, false), inside);
                 }
             }
             else
             {
-                cr.FillRegion = fillPart.Count > 0 ? Clip.Intersect(Clip.Union(fillPart, FillRule.NonZero), ip) : new PathsD();
-                cr.CutRegion = cutPart.Count > 0 ? Clip.Intersect(Clip.Union(cutPart, FillRule.NonZero), ip) : new PathsD();
+                cr.FillRegion = fillPart.Count > 0 ? Clip.Intersect(Clip.Union(fillPart, FillRule.NonZero), inside) : new PathsD();
+                cr.CutRegion = cutPart.Count > 0 ? Clip.Intersect(Clip.Union(cutPart, FillRule.NonZero), inside) : new PathsD();
             }
 
             return cr;
@@ -339,7 +339,7 @@ namespace Obbeto.Core.Calculation
             }
             if (!any) return null;
 
-            var cvRings = Clip.ToLists(domain);
+            var domainRings = Clip.ToLists(domain);
             var est = new double?[nodes.Length];
             var idx = Enumerable.Range(0, nodes.Length).Where(i => need[i]).ToArray();
             For(parallel, idx.Length, ct, k =>
@@ -347,8 +347,8 @@ namespace Obbeto.Core.Calculation
                 int n = idx[k];
                 Vec2 p = grid.Nodes[n].Point;
                 double best = double.MaxValue;
-                Vec2 root = default, nrm = default;
-                foreach (var ring in cvRings)
+                Vec2 closest = default, nrm = default;
+                foreach (var ring in domainRings)
                     for (int i = 0; i < ring.Count; i++)
                     {
                         Vec2 a = ring[i], d = ring[(i + 1) % ring.Count] - a;
@@ -360,7 +360,7 @@ namespace Obbeto.Core.Calculation
                         double u = Math.Max(0, Math.Min(1, Vec2.Dot(p - a, d) / len2));
                         var cp = a + d * u;
                         double dd = Vec2.Distance(p, cp);
-                        if (dd < best) { best = dd; root = cp; nrm = new Vec2(-d.Y, d.X) / Math.Sqrt(len2); }
+                        if (dd < best) { best = dd; closest = cp; nrm = new Vec2(-d.Y, d.X) / Math.Sqrt(len2); }
                     }
                 // The domain has no edge of positive length: this node stays without an estimate.
                 if (best == double.MaxValue) return;
@@ -369,7 +369,7 @@ namespace Obbeto.Core.Calculation
                 double[] offsets = { 0.0, 0.0001, -0.0001, 0.01, -0.01 };
                 foreach (double s in offsets)
                 {
-                    Vec2 q = root + nrm * s;
+                    Vec2 q = closest + nrm * s;
                     var a = input.Existing.ElevationAt(q);
                     var c = input.Proposed.ElevationAt(q);
                     if (a.HasValue && c.HasValue) { est[n] = c.Value - a.Value + shift; return; }
@@ -410,9 +410,9 @@ namespace Obbeto.Core.Calculation
                         if (clip.Count < 3) continue;
                         // This is the same sign convention as the node work marks: proposed minus
                         // existing plus shift, positive meaning fill.
-                        var fb = (proposed.Plane(p) - fa).AddConstant(shift);
-                        Accumulate(clip, fb, ref fill, ref cut, ref fillArea, ref cutArea, posParts, negParts);
-                        if (zeroSegs != null && PolygonOps.ZeroSegment(clip, fb, out Vec2 zp, out Vec2 zq))
+                        var workFunc = (proposed.Plane(p) - fa).AddConstant(shift);
+                        Accumulate(clip, workFunc, ref fill, ref cut, ref fillArea, ref cutArea, posParts, negParts);
+                        if (zeroSegs != null && PolygonOps.ZeroSegment(clip, workFunc, out Vec2 zp, out Vec2 zq))
                             zeroSegs.Add((zp, zq));
                     }
                 }

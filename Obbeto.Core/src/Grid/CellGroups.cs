@@ -19,17 +19,17 @@ namespace Obbeto.Core.Grid
         /// Invariant: every member of a set in _groups maps here to that same set object. Sets are
         /// disjoint, and ungrouped cells have no entry.
         /// </summary>
-        readonly Dictionary<int, HashSet<int>> _of = new Dictionary<int, HashSet<int>>();
+        readonly Dictionary<int, HashSet<int>> _groupOf = new Dictionary<int, HashSet<int>>();
 
         public int Count => _groups.Count;
         public IEnumerable<IReadOnlyCollection<int>> Groups => _groups;
 
-        public bool IsGrouped(int cell) => _of.ContainsKey(cell);
-        public bool SameGroup(int a, int b) => a == b || (_of.TryGetValue(a, out var g) && g.Contains(b));
+        public bool IsGrouped(int cell) => _groupOf.ContainsKey(cell);
+        public bool SameGroup(int a, int b) => a == b || (_groupOf.TryGetValue(a, out var g) && g.Contains(b));
         /// <summary>
         /// An ungrouped cell reports itself as a one-element group; nothing is stored for it.
         /// </summary>
-        public IReadOnlyCollection<int> Members(int cell) => _of.TryGetValue(cell, out var g) ? (IReadOnlyCollection<int>)g : new[] { cell };
+        public IReadOnlyCollection<int> Members(int cell) => _groupOf.TryGetValue(cell, out var g) ? (IReadOnlyCollection<int>)g : new[] { cell };
 
         /// <summary>Объединить ячейки (и группы, которым они принадлежали) в одну новую группу.</summary>
         public void Merge(IEnumerable<int> cells)
@@ -41,18 +41,18 @@ namespace Obbeto.Core.Grid
                 foreach (var m in Members(c)) set.Add(m);
             if (set.Count < 2) return;
             foreach (var c in set)
-                if (_of.TryGetValue(c, out var old)) _groups.Remove(old);
-            foreach (var c in set) _of.Remove(c);
+                if (_groupOf.TryGetValue(c, out var old)) _groups.Remove(old);
+            foreach (var c in set) _groupOf.Remove(c);
             _groups.Add(set);
-            foreach (var c in set) _of[c] = set;
+            foreach (var c in set) _groupOf[c] = set;
         }
 
         /// <summary>Разобрать группу на отдельные ячейки. Возвращает false, если группы не было.</summary>
         public bool Split(int cell)
         {
-            if (!_of.TryGetValue(cell, out var g)) return false;
+            if (!_groupOf.TryGetValue(cell, out var g)) return false;
             _groups.Remove(g);
-            foreach (var c in g) _of.Remove(c);
+            foreach (var c in g) _groupOf.Remove(c);
             return true;
         }
 
@@ -99,7 +99,7 @@ namespace Obbeto.Core.Grid
             // not visited again.
             foreach (var g in _groups.ToList())
             {
-                var kept = new List<int>(g.ToList().Where(pieces.ContainsKey));
+                var kept = g.Where(pieces.ContainsKey).ToList();
                 if (kept.Count != g.Count || !Connected(kept, adjacent))
                 {
                     // A group that lost cells or became disconnected is dissolved entirely. It is

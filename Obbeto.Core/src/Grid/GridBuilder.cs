@@ -91,10 +91,10 @@ namespace Obbeto.Core.Grid
                 }
             }
 
-            var step = new Vec2(1, 0).Rotate(angle); // вдоль оси колонок к следующей колонке
+            var columnDir = new Vec2(1, 0).Rotate(angle); // вдоль оси колонок к следующей колонке
             for (var c = 0; c < grid.Cols; c++)
             {
-                grid.ColumnDirections.Add(step);
+                grid.ColumnDirections.Add(columnDir);
                 grid.ColumnLabels.Add((c + 1).ToString(CultureInfo.InvariantCulture));
             }
 

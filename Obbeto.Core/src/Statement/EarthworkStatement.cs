@@ -99,22 +99,22 @@ namespace Obbeto.Core.Statement
             double totalCut = planCut + displacedTotal;
             rows.Add(new StatementRow { Number = "5", Title = "Всего пригодного грунта", Fill = N(totalFill), Cut = N(totalCut) });
 
-            double deficit = 0, excess = 0;
+            double surplus = 0, shortage = 0;
             string balanceTitle;
             // The difference goes to the opposite column so that both columns balance. Fill 1200
             // and cut 900 put 300 in the cut column. Equal totals give blank cells under the first
             // title.
             if (totalFill >= totalCut)
             {
-                excess = totalFill - totalCut;
+                shortage = totalFill - totalCut;
                 balanceTitle = "Недостаток пригодного грунта";
             }
             else
             {
-                deficit = totalCut - totalFill;
+                surplus = totalCut - totalFill;
                 balanceTitle = "Избыток пригодного грунта";
             }
-            rows.Add(new StatementRow { Number = "6", Title = balanceTitle, Fill = N(deficit), Cut = N(excess) });
+            rows.Add(new StatementRow { Number = "6", Title = balanceTitle, Fill = N(surplus), Cut = N(shortage) });
 
             // Unsuitable soil is both excavated and removed, so it goes in both columns.
             double unsuitable = R(s.UnsuitableSoil);
@@ -139,8 +139,8 @@ namespace Obbeto.Core.Statement
                 rows.Add(new StatementRow { Number = "б", Title = "избыток плодородного грунта", Fill = N(topTotal - topUsed), InParentheses = true, Level = 1 });
 
             // Row 6, plus the items added to both columns, keep the two row 9 totals equal.
-            double grandFill = totalFill + deficit + unsuitable + topTotal;
-            double grandCut = totalCut + excess + unsuitable + topTotal;
+            double grandFill = totalFill + surplus + unsuitable + topTotal;
+            double grandCut = totalCut + shortage + unsuitable + topTotal;
             rows.Add(new StatementRow { Number = "9", Title = "Итого перерабатываемого грунта", Fill = N(grandFill), Cut = N(grandCut), IsTotal = true });
 
             return rows;

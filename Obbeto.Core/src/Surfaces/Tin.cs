@@ -129,7 +129,7 @@ namespace Obbeto.Core.Surfaces
             _bucketItems = new int[start[start.Length - 1]];
             // Per-cell write cursor. The second pass must cover the same CellRange as the first,
             // or counts and items would disagree.
-            var fill = new int[_gnx * _gny];
+            var cursor = new int[_gnx * _gny];
             for (int t = 0; t < tc; t++)
             {
                 CellRange(_triBox[t], out int i0, out int j0, out int i1, out int j1);
@@ -137,7 +137,7 @@ namespace Obbeto.Core.Surfaces
                 for (int i = i0; i <= i1; i++)
                 {
                     int c = j * _gnx + i;
-                    _bucketItems[_bucketStart[c] + fill[c]++] = t;
+                    _bucketItems[_bucketStart[c] + cursor[c]++] = t;
                 }
             }
         }
