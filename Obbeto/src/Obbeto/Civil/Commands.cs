@@ -115,8 +115,7 @@ public sealed class Commands
             }
             try
             {
-                var b = target;
-                string? outside = LabelService.AddLabel(doc, b, p, near.Axis);
+                string? outside = LabelService.AddLabel(doc, target, p, near.Axis);
                 // A non-null result is the reason the point was rejected. It skips only this
                 // point, while a UserException below ends the whole loop.
                 if (outside != null)
@@ -127,7 +126,7 @@ public sealed class Commands
                 // The new label is recorded locally, so later points in the same session are
                 // checked against it too.
                 labels.Add(new LabelService.ExistingLabel
-                { CartogramId = b.Id, Node = p, Axis = near.Axis });
+                { CartogramId = target.Id, Node = p, Axis = near.Axis });
                 added++;
             }
             catch (UserException ex)
@@ -155,7 +154,7 @@ public sealed class Commands
         var filter = new SelectionFilter(new[]
         {
             new TypedValue((int)DxfCode.Start, "MULTILEADER"),
-            new TypedValue(1001, "OBBETO")
+            new TypedValue((int)DxfCode.ExtendedDataRegAppName, DrawingStore.RegApp)
         });
         var pso = new PromptSelectionOptions
         {

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
-using CivilCurve = Autodesk.AutoCAD.DatabaseServices.Curve;
+using AcadCurve = Autodesk.AutoCAD.DatabaseServices.Curve;
 using Surface = Autodesk.Civil.DatabaseServices.Surface;
 using Obbeto.Civil.Model;
 using Obbeto.Core.Geometry;
@@ -121,7 +121,7 @@ namespace Obbeto.Civil.CivilIo
         {
             error = null;
             var obj = tr.GetObject(id, OpenMode.ForRead);
-            if (!(obj is CivilCurve c)) { error = "Объект не является кривой."; return null; }
+            if (!(obj is AcadCurve c)) { error = "Объект не является кривой."; return null; }
             // An outline counts as closed if it is flagged Closed or its endpoints lie within 1e-6
             // of each other.
             if (!(c.Closed || c.StartPoint.DistanceTo(c.EndPoint) < 1e-6))
@@ -151,7 +151,7 @@ namespace Obbeto.Civil.CivilIo
             }
             else if ((c is Polyline3d pl3 && pl3.PolyType == Poly3dType.SimplePoly) || (c is Polyline2d pl2 && !HasCurves(pl2, tr)))
             {
-                foreach (ObjectId vid in AsEnumerable(c))
+                foreach (ObjectId vid in VertexIds(c))
                 {
                     var v = tr.GetObject(vid, OpenMode.ForRead);
                     var p = v is PolylineVertex3d v3 ? v3.Position : ((Vertex2d)v).Position;
@@ -195,8 +195,8 @@ namespace Obbeto.Civil.CivilIo
 
             // Signed distance from the chord midpoint to the centre. A bulge of 1 (semicircle)
             // gives 0, so the centre is the midpoint. A chord of 2 with a bulge of 0.5 gives 0.75.
-            double sagitta = ch / 2.0 * (1.0 - bulge * bulge) / (2.0 * bulge);
-            var center = mid + left * sagitta;
+            double centerOffset = ch / 2.0 * (1.0 - bulge * bulge) / (2.0 * bulge);
+            var center = mid + left * centerOffset;
             double r = Vec2.Distance(center, p1);
             double a0 = Math.Atan2(p1.Y - center.Y, p1.X - center.X);
 
@@ -220,7 +220,7 @@ namespace Obbeto.Civil.CivilIo
             return false;
         }
 
-        private static System.Collections.Generic.IEnumerable<ObjectId> AsEnumerable(CivilCurve c)
+        private static System.Collections.Generic.IEnumerable<ObjectId> VertexIds(AcadCurve c)
         {
             if (c is Polyline3d p3) foreach (ObjectId id in p3) yield return id;
             else if (c is Polyline2d p2) foreach (ObjectId id in p2) yield return id;
@@ -255,7 +255,7 @@ namespace Obbeto.Civil.CivilIo
                 };
             }
 
-            if (obj is CivilCurve c)
+            if (obj is AcadCurve c)
             {
                 double len = c.GetDistanceAtParameter(c.EndParam);
                 return new AxisInfo

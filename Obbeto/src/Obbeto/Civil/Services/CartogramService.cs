@@ -376,7 +376,7 @@ namespace Obbeto.Civil.Services
                 // Рабочая отметка в добавленной точке = проектная − существующая
                 // + плодородный слой (если он учитывается).
                 double topsoil = s.ApplyTopsoil ? s.TopsoilThickness : 0.0;
-                var labelValues = new List<(Vec2 Local, double? Black, double? Red, double? Cut)>();
+                var labelValues = new List<(Vec2 Point, double? Black, double? Red, double? Work)>();
                 foreach (var lp in edits.Added)
                 {
                     var local = new Vec2(lp.X - origin.X, lp.Y - origin.Y);

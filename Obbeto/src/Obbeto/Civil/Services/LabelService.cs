@@ -56,7 +56,7 @@ namespace Obbeto.Civil.Services
         {
             CartogramService.EnsureLicense();
             Database db = doc.Database;
-            double? elevation;
+            double? existing;
             using (doc.LockDocument())
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -70,16 +70,16 @@ namespace Obbeto.Civil.Services
                     try { return surf.FindElevationAtXY(world.X, world.Y); }
                     catch { return null; }
                 }
-                elevation = Elevation(tr, s.ExistingSurface);
+                existing = Elevation(tr, s.ExistingSurface);
                 double? proposed = Elevation(tr, s.ProposedSurface);
                 // A label is still placed when only one surface covers the point. Success returns
                 // null; failure returns the message text.
-                if (elevation == null && proposed == null) return "точка вне поверхностей картограммы.";
+                if (existing == null && proposed == null) return "точка вне поверхностей картограммы.";
                 double topsoil = s.ApplyTopsoil ? s.TopsoilThickness : 0;
                 // The difference needs both elevations, e.g. proposed 101.20, existing 100.50 and
                 // topsoil 0.20 give 0.90. Otherwise it stays null.
-                double? deltaH = elevation.HasValue && proposed.HasValue
-                    ? proposed.Value - elevation.Value + topsoil
+                double? deltaH = existing.HasValue && proposed.HasValue
+                    ? proposed.Value - existing.Value + topsoil
                     : (double?)null;
                 var ctx = new DrawContext(db, tr, Core.Geometry.Vec2.Zero, s);
                 // Axis direction as an angle in radians, e.g. axis (0, 1) gives π/2.
@@ -87,8 +87,8 @@ namespace Obbeto.Civil.Services
                 LabelLeaders.Suspended = true;     // одиночная выноска — сама по себе, влиять на группы не должна
                 try
                 {
-                    CartogramDrawer.Label(ctx, new Core.Geometry.Vec2(world.X, world.Y), angle, elevation, proposed,
-                        deltaH, "label_user");
+                    CartogramDrawer.Label(ctx, new Core.Geometry.Vec2(world.X, world.Y), angle, existing, proposed,
+                        deltaH, CartogramDrawer.RoleUser);
                 }
                 finally { LabelLeaders.Suspended = false; }
                 // The new leader handles are appended to the stored list so that CollectLabels and
@@ -96,12 +96,12 @@ namespace Obbeto.Civil.Services
                 var handles = DrawingStore.LoadEntityHandles(db, tr, s.Id);
                 handles.AddRange(ctx.Handles);
                 DrawingStore.SaveEntityHandles(db, tr, s.Id, handles);
-                var added = DrawingStore.LoadLabelEdits(db, tr, s.Id);
+                var edits = DrawingStore.LoadLabelEdits(db, tr, s.Id);
                 var node2 = new Autodesk.AutoCAD.Geometry.Point2d(world.X, world.Y);
                 // The node is stored in 2D, without Z. The same point is recorded only once, even
                 // if the label is added again.
-                if (!LabelEdits.Contains(added.Added, node2)) added.Added.Add(node2);
-                DrawingStore.SaveLabelEdits(db, tr, s.Id, added);
+                if (!LabelEdits.Contains(edits.Added, node2)) edits.Added.Add(node2);
+                DrawingStore.SaveLabelEdits(db, tr, s.Id, edits);
                 tr.Commit();
                 return null;
             }
@@ -132,7 +132,7 @@ namespace Obbeto.Civil.Services
                     if (!DrawingStore.TryGetLabel(ml, out var node, out var _, out _)) continue;
                     if (!edits.TryGetValue(tag, out var e)) edits[tag] = e = DrawingStore.LoadLabelEdits(db, tr, tag);
                     var p = new Autodesk.AutoCAD.Geometry.Point2d(node.X, node.Y);
-                    if (DrawingStore.GetRole(ml) == "label_user")
+                    if (DrawingStore.GetRole(ml) == CartogramDrawer.RoleUser)
                     {
                         // Dropping the node from Added keeps the user label from being recreated.
                         LabelEdits.Remove(e.Added, p);

@@ -124,16 +124,16 @@ namespace Obbeto.Civil.Services
             var ed = doc.Editor;
             // Russian format with a decimal comma and at most two decimals, e.g. 2.5 becomes
             // "2,5".
-            string unit = s.MinPieceSide.ToString("0.##", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
+            string minSideText = s.MinPieceSide.ToString("0.##", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
             if (proposals.Count == 0)
                 return noNeighbor.Count > 0
                     ? $"Мелких кусочков, которые можно объединить, нет (без соседей: {noNeighbor.Count})"
-                    : $"Кусочков со стороной меньше {unit} м нет";
+                    : $"Кусочков со стороной меньше {minSideText} м нет";
             string answer;
             using (var marks = new Marks(s))
             {
                 marks.ShowProposals(ctx, proposals);
-                ed.WriteMessage($"\nНайдено мелких кусочков (сторона меньше {unit} м): {proposals.Count}. "
+                ed.WriteMessage($"\nНайдено мелких кусочков (сторона меньше {minSideText} м): {proposals.Count}. "
                     + "На чертеже стрелка ведёт от кусочка к квадрату, с которым он объединится.");
                 if (noNeighbor.Count > 0)
                     ed.WriteMessage($"\nКусочков без соседей (объединить не с чем): {noNeighbor.Count}.");
@@ -181,12 +181,12 @@ namespace Obbeto.Civil.Services
         /// <summary>Подсветка выбранных квадратов на чертеже (transient, не сохраняется в файл).</summary>
         private sealed class Marks : IDisposable
         {
-            private readonly double _w;
+            private readonly double _lineWidth;
             private readonly List<Entity> _items = new List<Entity>();
             /// <summary>
             /// Line width is 0.7 mm in drawing units, never below 0.05; e.g. MmToUnits 1 gives 0.7.
             /// </summary>
-            public Marks(CartogramSettings s) { _w = Math.Max(0.05, 0.7 * s.MmToUnits); }
+            public Marks(CartogramSettings s) { _lineWidth = Math.Max(0.05, 0.7 * s.MmToUnits); }
 
             public void Show(CartogramService.GridContext ctx, IEnumerable<int> cells, short color)
             {
@@ -219,7 +219,7 @@ namespace Obbeto.Civil.Services
                     if (path.Count < 3) continue;
                     var pl = new Polyline(path.Count);
                     for (int i = 0; i < path.Count; i++)
-                        pl.AddVertexAt(i, new Autodesk.AutoCAD.Geometry.Point2d(path[i].x + ctx.Origin.X, path[i].y + ctx.Origin.Y), 0, _w, _w);
+                        pl.AddVertexAt(i, new Autodesk.AutoCAD.Geometry.Point2d(path[i].x + ctx.Origin.X, path[i].y + ctx.Origin.Y), 0, _lineWidth, _lineWidth);
                     pl.Closed = true;
                     pl.ColorIndex = color;
                     Add(pl);
@@ -235,10 +235,10 @@ namespace Obbeto.Civil.Services
                 var u = d / len;
                 // The head is 35 % of the length, capped at 8 line widths. For len 10 and width
                 // 0.7 that is min(3.5, 5.6) = 3.5.
-                double head = Math.Min(len * 0.35, _w * 8);
+                double head = Math.Min(len * 0.35, _lineWidth * 8);
                 var tip = b; var back = tip - u * head;          // стрелка заходит внутрь квадрата-цели
                 var pl = new Polyline(3);
-                pl.AddVertexAt(0, P(a), 0, _w, _w);
+                pl.AddVertexAt(0, P(a), 0, _lineWidth, _lineWidth);
                 // The segment from back to tip tapers from 0.6 of the head length to zero and
                 // forms the arrowhead.
                 pl.AddVertexAt(1, P(back), 0, head * 0.6, 0);
