@@ -163,7 +163,7 @@ namespace Obbeto.Core.Calculation
                     Work = black == null || red == null ? (double?)null : red.Value - black.Value + shift,
                     IsVertex = isVertex,
                 });
-                // The accepted point blocks later candidates within the occupied.
+                // The accepted point blocks later candidates within the spacing.
                 occupied.Add(pt);
             }
         }
